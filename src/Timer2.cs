@@ -1,0 +1,205 @@
+using System;
+
+using System.Collections.Generic;
+
+using Microsoft.Xna.Framework;
+
+
+
+namespace Xbox360Game1
+
+{
+
+    /// <summary>
+    /// Game-time timers created through TimerGet and driven from the game loop by actionTimer.
+    /// </summary>
+    public static class Timer2
+    {
+
+        /// <summary>
+        /// Pairs each timer with the Enabled state saved by TimerPause, so TimerResume can restore
+        /// it.
+        /// </summary>
+        private struct ourStuff
+
+        {public Timer3 theTimer;
+
+            public bool enabled;
+
+            public ourStuff(int interval)
+
+            {theTimer = new Timer3(interval);
+
+                enabled = false;}}
+
+
+
+        private static List<ourStuff> ourTimers = new List<ourStuff>();
+
+        public static Exception exc = null;
+
+        public static Timer3 ourTimer;
+
+
+
+        private static bool get = false;
+
+        private static bool pause = false;
+
+        private static bool resume = false;
+
+        private static bool kill = false;
+
+
+        private static Timer3 theTimer;
+
+        private static int theTime = 0;
+
+
+        public static bool threadSwitch = false;
+
+
+
+        /// <summary>
+        /// Call once per frame. Each request flag set by a *2 method is serviced and cleared inside
+        /// the per-timer loop, after the timer at that index has run.
+        /// </summary>
+        public static void actionTimer(GameTime gameTime)
+        {
+            try
+            {
+                for (int i = 0; i < ourTimers.Count; i++)
+                {
+                    threadSwitch = true;
+                    // A timer runs only while it is enabled, has a sender2, and profile.isPaused
+                    // is false.
+                    if (ourTimers[i].theTimer.Enabled && ourTimers[i].theTimer.sender2 != null && !profile.isPaused)
+                        ourTimers[i].theTimer.doStuff(gameTime);
+                    threadSwitch = false;
+
+                    if (get)
+                    {
+                        theTimer = TimerGet2(theTime);
+                        get = false;
+                    }
+
+                    if (pause)
+                    {
+                        TimerPause2();
+                        pause = false;
+                    }
+
+                    if (resume)
+                    {
+                        TimerResume2();
+                        resume = false;
+                    }
+
+
+                    if (kill)
+                    {
+                        TimerKill2();
+                        kill = false;
+                    }
+                }
+            }
+            catch
+            { }
+            
+        }
+
+
+
+        /// <summary>
+        /// Sets the request flag and waits until actionTimer has handled it and cleared it.
+        /// </summary>
+        public static Timer3 TimerGet2(int interval)
+
+        {theTime = interval;
+
+            get = true;
+
+            while (get) { }
+
+            return theTimer;}
+
+        /// <summary>
+        /// The new entry starts with enabled false. That saved state only matters after a
+        /// TimerPause.
+        /// </summary>
+        public static Timer3 TimerGet(int interval)
+        {
+            ourTimers.Add(new ourStuff(interval));
+            return ourTimers[ourTimers.Count - 1].theTimer;
+        }
+
+     
+        public static void TimerPause2()
+
+        {pause = true;
+
+            while (pause) { }}
+
+        public static void TimerPause()
+        {
+            try
+            {
+                for (int i=0; i < ourTimers.Count; i++)
+                {
+                    // The list indexer returns a copy of the struct, so the change is made on a
+                    // local and written back.
+                    ourStuff entry = ourTimers[i];
+                    entry.enabled = ourTimers[i].theTimer.Enabled;
+                    entry.theTimer.Stop();
+                    ourTimers[i] = entry;
+                }
+            }
+            catch { }
+        }
+
+       
+        public static void TimerResume2()
+
+        { resume = true;
+
+            while (resume) { }}
+
+        public static void TimerResume()
+        {
+            try
+            {
+                for (int i = 0; i < ourTimers.Count; i++)
+                {
+                    ourStuff entry = ourTimers[i];
+                    entry.theTimer.Enabled = entry.enabled;
+                    ourTimers[i] = entry;
+                }
+            }
+            catch { }
+        }
+
+
+       
+        public static void TimerKill2()
+
+        { kill = true;
+
+            while (kill) { }}
+
+        public static void TimerKill()
+        {
+            try
+            {
+                // Goes from the end so RemoveAt does not shift entries that have not been visited
+                // yet.
+                for (int i = ourTimers.Count-1; i >= 0; i--)
+                {
+                    ourTimers[i].theTimer.Dispose();
+                    ourTimers.RemoveAt(i);
+                }
+            }
+            catch { }
+        }
+    }
+
+}
