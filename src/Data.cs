@@ -766,13 +766,13 @@ namespace Xbox360Game1
 		/// </summary>
 		public void Save()
         {
-            if (!System.IO.Directory.Exists(Content.RootDirectory + "\\DataTest"))
+            if (!System.IO.Directory.Exists(Content.RootDirectory + "/DataTest"))
             {
-                System.IO.Directory.CreateDirectory(Content.RootDirectory + "\\DataTest");
+                System.IO.Directory.CreateDirectory(Content.RootDirectory + "/DataTest");
             }
 
             // Create the file.
-            FileStream stream = File.Open(Content.RootDirectory + "\\DataTest" + "\\record.xml", FileMode.Create);
+            FileStream stream = File.Open(Content.RootDirectory + "/DataTest" + "/record.xml", FileMode.Create);
 
                 // Convert the object to XML data and put it in the stream.
                 XmlSerializer serializer = new XmlSerializer(typeof(missionObjectives));

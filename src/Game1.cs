@@ -582,6 +582,7 @@ namespace Xbox360Game1
             System.GC.WaitForPendingFinalizers();
             System.GC.Collect();
             tester = "\nPreparing game arena. ";
+            Doload(null);
 
             freeFlight = false;         
 
@@ -646,6 +647,7 @@ namespace Xbox360Game1
             tester += " done";
 
             tester += "\nInitializing Terrain. ";
+            Doload(null);
             ourTerrain = null;
             // CarObjects is still the previous list, or null, when the terrain is built. The
             // terrain's reference is replaced with the new list further down.
@@ -654,6 +656,7 @@ namespace Xbox360Game1
             tester += " done";
 
             tester += "\nCreating world objects. ";
+            Doload(null);
             OurContent.boneTransforms = null;
             if (CarObjects != null)
                 CarObjects.Clear();
@@ -690,20 +693,19 @@ namespace Xbox360Game1
             tester += " done";
             
             tester += "\nApplying player settings. ";
+            Doload(null);
             ourTerrain.setup();
             CreatePoints();
         }
 
         /// <summary>
-        /// Runs on the main thread while the loading screen is drawn by a separate smoothCode
-        /// thread. Every worker must be idle before newGame destroys the world.
+        /// Runs on the main thread, which also draws the loading screen. Every worker must be idle
+        /// before newGame destroys the world.
         /// </summary>
         private void Reset()
         {
-            // Starts the loading-screen thread (Doload) so progress text keeps animating during
-            // the long newGame call. It is killed again at the end of Reset.
-            if (smooththreadIndex == -1)
-                smooththreadIndex = tmgr2.AddThread2(smoothCode, 25, 4);      
+            // MonoGame draws only on the main thread, so newGame draws the loading screen (Doload)
+            // itself as each step begins.
             
             IsMouseVisible = false;
             tester = "";

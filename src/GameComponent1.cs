@@ -102,11 +102,11 @@ namespace Xbox360Game1
         /// </summary>
         public override void Update(GameTime gameTime)
         {
-            MediaPlayer.IsVisualizationEnabled = true;
+            MediaPlayerVisualization.IsVisualizationEnabled = true;
                 sum = 0;
             int num=0;
             if(MediaPlayer.State == MediaState.Playing)
-                MediaPlayer.GetVisualizationData(OurContent.vd);
+                MediaPlayerVisualization.GetVisualizationData(OurContent.vd);
                 
             if(OurContent.vd.Samples!= null && OurContent.vd.Samples.Count>0)
             {
@@ -175,7 +175,7 @@ namespace Xbox360Game1
                         OurContent.theMeter[1] = ourSongs[playing].title;
                         OurContent.theMeter[2] = ourSongs[playing].artist;
                         oldPlaying = playing;
-                        MediaPlayer.IsVisualizationEnabled = true;
+                        MediaPlayerVisualization.IsVisualizationEnabled = true;
                     }
                     
                 }

@@ -14,9 +14,7 @@ using WaveBank = Microsoft.Xna.Framework.Audio.WaveBank;
 using AudioCategory = Microsoft.Xna.Framework.Audio.AudioCategory;
 using JigLibX.Geometry;
 using JigLibX.Physics;
-using JigLibX.Math;
 using JigLibX.Collision;
-using InnovationEngine;
 
 namespace Xbox360Game1
 {

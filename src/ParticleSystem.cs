@@ -48,6 +48,171 @@ namespace Xbox360Game1
     }
 
     /// <summary>
+    /// A particle effect drawn as camera-facing quads. Particles live in a fixed-size circular
+    /// queue: a new one is dropped while the queue is full, and the oldest retire after their
+    /// Duration. The GPU moves, grows, turns and fades each particle from its start values, so
+    /// AddParticle only writes them, and may be called from any thread.
+    /// </summary>
+    public abstract class ParticleSystem : DrawableGameComponent
+    {
+        private ParticleSettings settings = new ParticleSettings();
+        private ContentManager content;
+        private Effect particleEffect;
+        private Texture2D texture;
+        private ParticleVertex[] particles;
+        private DynamicVertexBuffer vertexBuffer;
+        private IndexBuffer indexBuffer;
+        private static Random random = new Random();
+
+        /// <summary>
+        /// The live particles are the count entries from firstActive on, wrapping.
+        /// </summary>
+        private int firstActive = 0;
+        private int count = 0;
+        private float currentTime = 0;
+        private readonly object locker = new object();
+
+        protected ParticleSystem(Game game, ContentManager content)
+            : base(game)
+        {
+            this.content = content;
+        }
+
+        protected abstract void InitializeSettings(ParticleSettings settings);
+
+        internal int ParticleCount
+        {
+            get { return count; }
+        }
+
+        public override void Initialize()
+        {
+            InitializeSettings(settings);
+            particles = new ParticleVertex[settings.MaxParticles * 4];
+            for (int i = 0; i < settings.MaxParticles; i++)
+            {
+                particles[i * 4 + 0].Corner = new Short2(-1, -1);
+                particles[i * 4 + 1].Corner = new Short2(1, -1);
+                particles[i * 4 + 2].Corner = new Short2(1, 1);
+                particles[i * 4 + 3].Corner = new Short2(-1, 1);
+            }
+            base.Initialize();
+        }
+
+        protected override void LoadContent()
+        {
+            particleEffect = content.Load<Effect>("Effects\\ParticleEffect").Clone();
+            texture = content.Load<Texture2D>(settings.TextureName);
+            vertexBuffer = new DynamicVertexBuffer(GraphicsDevice, ParticleVertex.VertexDeclaration, particles.Length, BufferUsage.WriteOnly);
+            int[] indices = new int[settings.MaxParticles * 6];
+            for (int i = 0; i < settings.MaxParticles; i++)
+            {
+                indices[i * 6 + 0] = i * 4 + 0;
+                indices[i * 6 + 1] = i * 4 + 1;
+                indices[i * 6 + 2] = i * 4 + 2;
+                indices[i * 6 + 3] = i * 4 + 0;
+                indices[i * 6 + 4] = i * 4 + 2;
+                indices[i * 6 + 5] = i * 4 + 3;
+            }
+            indexBuffer = new IndexBuffer(GraphicsDevice, IndexElementSize.ThirtyTwoBits, indices.Length, BufferUsage.WriteOnly);
+            indexBuffer.SetData(indices);
+        }
+
+        /// <summary>
+        /// Starts a particle at position, moving with the emitter's velocity scaled by the
+        /// settings' sensitivity plus a random spread.
+        /// </summary>
+        public void AddParticle(Vector3 position, Vector3 velocity)
+        {
+            lock (locker)
+            {
+                if (particles == null || count >= settings.MaxParticles)
+                    return;
+                velocity *= settings.EmitterVelocitySensitivity;
+                float horizontal = MathHelper.Lerp(settings.MinHorizontalVelocity, settings.MaxHorizontalVelocity, (float)random.NextDouble());
+                double angle = random.NextDouble() * MathHelper.TwoPi;
+                velocity.X += horizontal * (float)Math.Cos(angle);
+                velocity.Z += horizontal * (float)Math.Sin(angle);
+                velocity.Y += MathHelper.Lerp(settings.MinVerticalVelocity, settings.MaxVerticalVelocity, (float)random.NextDouble());
+                Color randomValues = new Color((byte)random.Next(255), (byte)random.Next(255), (byte)random.Next(255), (byte)random.Next(255));
+
+                int slot = (firstActive + count) % settings.MaxParticles;
+                for (int i = 0; i < 4; i++)
+                {
+                    particles[slot * 4 + i].Position = position;
+                    particles[slot * 4 + i].Velocity = velocity;
+                    particles[slot * 4 + i].Random = randomValues;
+                    particles[slot * 4 + i].Time = currentTime;
+                }
+                count++;
+            }
+        }
+
+        /// <summary>
+        /// Advances the clock and retires the particles older than Duration.
+        /// </summary>
+        public override void Update(GameTime gameTime)
+        {
+            lock (locker)
+            {
+                currentTime += (float)gameTime.ElapsedGameTime.TotalSeconds;
+                while (count > 0 && currentTime - particles[firstActive * 4].Time > settings.Duration.TotalSeconds)
+                {
+                    firstActive = (firstActive + 1) % settings.MaxParticles;
+                    count--;
+                }
+            }
+            base.Update(gameTime);
+        }
+
+        /// <summary>
+        /// Draws the live particles with the camera the engine holds at this moment.
+        /// </summary>
+        public override void Draw(GameTime gameTime)
+        {
+            Camera camera = Engine.Services.GetService<Camera>();
+            int first, live;
+            lock (locker)
+            {
+                first = firstActive;
+                live = count;
+                if (live == 0 || camera == null)
+                    return;
+                int end = Math.Min(first + live, settings.MaxParticles);
+                vertexBuffer.SetData(first * 4 * ParticleVertex.SizeInBytes, particles, first * 4, (end - first) * 4, ParticleVertex.SizeInBytes, SetDataOptions.NoOverwrite);
+                if (first + live > settings.MaxParticles)
+                    vertexBuffer.SetData(0, particles, 0, (first + live - settings.MaxParticles) * 4, ParticleVertex.SizeInBytes, SetDataOptions.NoOverwrite);
+            }
+
+            particleEffect.Parameters["View"].SetValue(camera.View);
+            particleEffect.Parameters["Projection"].SetValue(camera.Projection);
+            particleEffect.Parameters["CurrentTime"].SetValue(currentTime);
+            particleEffect.Parameters["Duration"].SetValue((float)settings.Duration.TotalSeconds);
+            particleEffect.Parameters["DurationRandomness"].SetValue(settings.DurationRandomness);
+            particleEffect.Parameters["Gravity"].SetValue(settings.Gravity);
+            particleEffect.Parameters["EndVelocity"].SetValue(settings.EndVelocity);
+            particleEffect.Parameters["MinColor"].SetValue(settings.MinColor.ToVector4());
+            particleEffect.Parameters["MaxColor"].SetValue(settings.MaxColor.ToVector4());
+            particleEffect.Parameters["RotateSpeed"].SetValue(new Vector2(settings.MinRotateSpeed, settings.MaxRotateSpeed));
+            particleEffect.Parameters["StartSize"].SetValue(new Vector2(settings.MinStartSize, settings.MaxStartSize));
+            particleEffect.Parameters["EndSize"].SetValue(new Vector2(settings.MinEndSize, settings.MaxEndSize));
+            particleEffect.Parameters["Texture"].SetValue(texture);
+
+            GraphicsDevice.BlendState = settings.BlendState;
+            GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
+            GraphicsDevice.SetVertexBuffer(vertexBuffer);
+            GraphicsDevice.Indices = indexBuffer;
+            particleEffect.CurrentTechnique.Passes[0].Apply();
+            int firstRun = Math.Min(live, settings.MaxParticles - first);
+            GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, first * 6, firstRun * 2);
+            if (live > firstRun)
+                GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, (live - firstRun) * 2);
+            GraphicsDevice.BlendState = BlendState.Opaque;
+            GraphicsDevice.DepthStencilState = DepthStencilState.Default;
+        }
+    }
+
+    /// <summary>
     /// Projectile that spawns particle effects. Projectile must be called before any Fire or Kill
     /// method, or the particle systems are null.
     /// </summary>

@@ -603,7 +603,7 @@ namespace Xbox360Game1
 
             quad[x, y].terrainIndexBuffer = new IndexBuffer(
                                                 game.GraphicsDevice,
-                                                typeof(int),
+                                                IndexElementSize.ThirtyTwoBits,
                                                 quad[x, y].tIndices.Length,
                                                 BufferUsage.WriteOnly);
 
@@ -653,11 +653,11 @@ namespace Xbox360Game1
             }
 
             heightMap.SetData(retrievedColor);
-            if (!Directory.Exists(Content.RootDirectory + @"\DataTest\textures"))
+            if (!Directory.Exists(Content.RootDirectory + @"/DataTest/textures"))
             {
-                Directory.CreateDirectory(Content.RootDirectory + @"\DataTest\textures");
+                Directory.CreateDirectory(Content.RootDirectory + @"/DataTest/textures");
             }
-            FileStream testStream = File.Open(Content.RootDirectory + @"\DataTest\textures\" + theName + ".png", FileMode.Create);
+            FileStream testStream = File.Open(Content.RootDirectory + @"/DataTest/textures/" + theName + ".png", FileMode.Create);
             heightMap.SaveAsPng(testStream, terrainWidth, terrainLength);
             testStream.Close();
         }

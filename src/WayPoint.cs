@@ -5,21 +5,15 @@ using Nuclex.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.GamerServices;
-using System.ServiceModel.Configuration;
 
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Storage;
 
-using Microsoft.Xna.Framework.Design;
-using FPSFramework.systems;
-using Microsoft.Xna.Framework.Net;
 using JigLibX.Collision;
 using JigLibX.Physics;
 using JigLibX.Geometry;
-using JigLibX.Math;
-using JigLibX.Utils;
 using Innovation;
 
 namespace Xbox360Game1

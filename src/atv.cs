@@ -12,8 +12,6 @@ using Innovation;
 using JigLibX.Physics;
 using JigLibX.Collision;
 using JigLibX.Geometry;
-using JigLibX.Math;
-using JigLibX;
 using JigLibX.Vehicles;
 #endregion
 

@@ -7,12 +7,10 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using JigLibX.Cloth;
 using JigLibX.Physics;
 using JigLibX.Collision;
 using JigLibX.Geometry;
 using JigLibX.Vehicles;
-using JigLibX.Math;
 using Nuclex.Input.Devices;
 using System.IO.Compression;
 using ButtonState = Microsoft.Xna.Framework.Input.ButtonState;
@@ -112,6 +110,8 @@ namespace Xbox360Game1
             Content = cont;
             menuList = new List<MenuWindow>();
             menusRunning = true;
+            SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
+            SignedInGamer.SignedOut += new EventHandler<SignedOutEventArgs>(SignedInGamer_SignedOut);
 
             dot = Content.Load<Texture2D>(@"Textures\menu\dot");
             //initialize all the menus 
@@ -649,6 +649,7 @@ namespace Xbox360Game1
             if (!profile.signedIn)
             {
                 profile.gamer = e.Gamer;
+                AvatarDescription.BeginGetFromGamer(e.Gamer, LoadGamerAvatar, null);
                 signin(profile.gamer.Gamertag);
                 warning();
             }
@@ -718,6 +719,32 @@ namespace Xbox360Game1
             if (profile.avatarDescription.IsValid)
                 profile.avatarRenderer = new
                     AvatarRenderer(profile.avatarDescription);
+        }
+
+        /// <summary>
+        /// Reads the pad, moves every window's animation on, and hands the input to the active
+        /// window. When that window answers with another one, the new window becomes active and
+        /// is returned as the selection; otherwise null is returned. Choosing Resume Race leaves
+        /// the menus for play.
+        /// </summary>
+        public MenuWindow MenuInput(GameTime gameTime, KeyboardState currentKeyboardState, KeyboardState previousKeyboardState)
+        {
+            OurContent.input.Update();
+            previousGamePadState = currentGamePadState;
+            currentGamePadState = OurContent.input.GetGamePad((Nuclex.Input.ExtendedPlayerIndex)((int)profile.ourControl + OurContent.platformindex)).GetExtendedState();
+
+            foreach (MenuWindow window in menuList)
+                window.Update(gameTime.ElapsedGameTime.TotalMilliseconds);
+
+            newActive = activeMenu.ProcessInput(previousGamePadState, currentGamePadState, previousKeyboardState, currentKeyboardState);
+            if (newActive == null || newActive == activeMenu)
+                return null;
+
+            activeMenu = newActive;
+            activeMenu.WakeUp();
+            if (activeMenu == resumeGameMenu)
+                menusRunning = false;
+            return activeMenu;
         }
 
         public void SaveTerrain()
@@ -837,14 +864,14 @@ namespace Xbox360Game1
 
         public void Save()
         {
-            if (!Directory.Exists(Content.RootDirectory + "\\DataTest"))
+            if (!Directory.Exists(Content.RootDirectory + "/DataTest"))
             {
-                Directory.CreateDirectory(Content.RootDirectory + "\\DataTest");
+                Directory.CreateDirectory(Content.RootDirectory + "/DataTest");
             }
 
             // The file number is one more than the selected campaign index, so campaign 0 is
             // written to myfile1.xml. FileMode.Create replaces any existing file with that name.
-            FileStream myFileStream = File.Open(Content.RootDirectory + "\\DataTest\\myfile" + (menuOptions.selectedItem + 1) + ".xml", FileMode.Create);
+            FileStream myFileStream = File.Open(Content.RootDirectory + "/DataTest/myfile" + (menuOptions.selectedItem + 1) + ".xml", FileMode.Create);
             System.Xml.Serialization.XmlSerializer xmlWriter = new System.Xml.Serialization.XmlSerializer(typeof(List<missionLevel>));
             // Writes only the campaign currently selected in menuOptions. The same XmlSerializer
             // type is used by Load, so the two must stay in step.
@@ -856,7 +883,7 @@ namespace Xbox360Game1
         {
             // The campaign argument is a bare file name from campaigns.xml, with ".xml" appended
             // here. A missing file throws here, and the constructor does not catch it.
-            FileStream myFileStream = new FileStream(Content.RootDirectory + "\\DataTest\\" + campaign + ".xml", FileMode.Open, FileAccess.Read);
+            FileStream myFileStream = new FileStream(Content.RootDirectory + "/DataTest/" + campaign + ".xml", FileMode.Open, FileAccess.Read);
             System.Xml.Serialization.XmlSerializer xmlWriter = new System.Xml.Serialization.XmlSerializer(typeof(List<missionLevel>));
 
             ourLevels[cc] = (List<missionLevel>)xmlWriter.Deserialize(myFileStream);
@@ -877,7 +904,7 @@ namespace Xbox360Game1
         {
             // Read once from the constructor. Every menuOptions campaign row and its matching
             // ourLevels slot comes from this list.
-            Stream myFileStream2 = new FileStream(Content.RootDirectory + "\\DataTest\\campaigns.xml", FileMode.Open, FileAccess.Read);
+            Stream myFileStream2 = new FileStream(Content.RootDirectory + "/DataTest/campaigns.xml", FileMode.Open, FileAccess.Read);
             System.Xml.Serialization.XmlSerializer xmlWriter2 = new System.Xml.Serialization.XmlSerializer(typeof(List<descriptions>));
             ourDescriptions = (List<descriptions>)xmlWriter2.Deserialize(myFileStream2);
             myFileStream2.Close();

@@ -839,8 +839,8 @@ namespace Xbox360Game1
             try
             {
                 FileStream fileStream;
-                if (File.Exists(Content.RootDirectory + "\\DataTest\\Profile\\" + currentProfile.filename + ".xml"))
-                    fileStream = new FileStream(Content.RootDirectory + "\\DataTest\\Profile\\" + currentProfile.filename + ".xml", FileMode.Open);
+                if (File.Exists(Content.RootDirectory + "/DataTest/Profile/" + currentProfile.filename + ".xml"))
+                    fileStream = new FileStream(Content.RootDirectory + "/DataTest/Profile/" + currentProfile.filename + ".xml", FileMode.Open);
                 else
                     return;
 
@@ -866,8 +866,8 @@ namespace Xbox360Game1
             try
             {
                 FileStream fileStream;
-                if (File.Exists(Content.RootDirectory + "\\DataTest\\Profile\\" + currentProfile.filename + ".xml"))
-                    fileStream = new FileStream(Content.RootDirectory + "\\DataTest\\Profile\\lastsave.sav", FileMode.Open);
+                if (File.Exists(Content.RootDirectory + "/DataTest/Profile/" + currentProfile.filename + ".xml"))
+                    fileStream = new FileStream(Content.RootDirectory + "/DataTest/Profile/lastsave.sav", FileMode.Open);
                 else
                     return;
 
@@ -894,12 +894,12 @@ namespace Xbox360Game1
         {
             try
             {
-                if (!Directory.Exists(Content.RootDirectory + "\\DataTest\\Profile"))
+                if (!Directory.Exists(Content.RootDirectory + "/DataTest/Profile"))
                 {
-                    Directory.CreateDirectory(Content.RootDirectory + "\\DataTest\\Profile");
+                    Directory.CreateDirectory(Content.RootDirectory + "/DataTest/Profile");
                 }
 
-                FileStream fileStream = File.Open(Content.RootDirectory + "\\DataTest\\Profile\\" + currentProfile.filename + ".xml",
+                FileStream fileStream = File.Open(Content.RootDirectory + "/DataTest/Profile/" + currentProfile.filename + ".xml",
                                              FileMode.Create);
 
                 XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
@@ -920,12 +920,12 @@ namespace Xbox360Game1
         {
             try
             {
-                if (!Directory.Exists(Content.RootDirectory + "\\DataTest\\Profile"))
+                if (!Directory.Exists(Content.RootDirectory + "/DataTest/Profile"))
                 {
-                    Directory.CreateDirectory(Content.RootDirectory + "\\DataTest\\Profile");
+                    Directory.CreateDirectory(Content.RootDirectory + "/DataTest/Profile");
                 }
 
-                FileStream fileStream = File.Open(Content.RootDirectory + "\\DataTest\\Profile\\lastsave.sav",
+                FileStream fileStream = File.Open(Content.RootDirectory + "/DataTest/Profile/lastsave.sav",
                                              FileMode.Create);
 
                 XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
@@ -954,8 +954,8 @@ namespace Xbox360Game1
 
             try
             {
-                if (File.Exists(Content.RootDirectory + "\\DataTest\\Profile\\" + delete + ".xml"))
-                    File.Delete(Content.RootDirectory + "\\DataTest\\Profile\\" + delete + ".xml");
+                if (File.Exists(Content.RootDirectory + "/DataTest/Profile/" + delete + ".xml"))
+                    File.Delete(Content.RootDirectory + "/DataTest/Profile/" + delete + ".xml");
                 else
                     return;
 
@@ -982,10 +982,10 @@ namespace Xbox360Game1
             try
             {
 
-                if (!Directory.Exists(Content.RootDirectory + "\\DataTest\\Profile"))
+                if (!Directory.Exists(Content.RootDirectory + "/DataTest/Profile"))
                     temps = null;
                 else
-                    temps = Directory.GetFiles(Content.RootDirectory + "\\DataTest\\Profile", "*.xml");
+                    temps = Directory.GetFiles(Content.RootDirectory + "/DataTest/Profile", "*.xml");
 
                 //display just the file name without path nor extension
                 if (temps != null)
