@@ -27,10 +27,15 @@ namespace Microsoft.Xna.Framework.Media
     {
         static Song decodedSong;
         static VorbisReader reader;
+        static long readerPosition;
+        static float[] frame = new float[0];
 
         public static bool IsVisualizationEnabled { get; set; }
 
-        /// <summary>Fills the samples (-1..1) and their magnitudes (0..1) at the play position.</summary>
+        /// <summary>
+        /// Fills the samples (-1..1) and their magnitudes (0..1) at the play position. The song is
+        /// decoded onward from the last call; it seeks only when the player jumped.
+        /// </summary>
         public static void GetVisualizationData(VisualizationData data)
         {
             Song song = MediaPlayer.Queue.ActiveSong;
@@ -41,16 +46,28 @@ namespace Microsoft.Xna.Framework.Media
                 if (reader != null) reader.Dispose();
                 reader = new VorbisReader(Path.Combine(AppContext.BaseDirectory, "Content", "Audio", song.Name + ".ogg"));
                 decodedSong = song;
+                readerPosition = 0;
             }
             long position = (long)(MediaPlayer.PlayPosition.TotalSeconds * reader.SampleRate);
-            reader.SamplePosition = Math.Min(Math.Max(position, 0), Math.Max(reader.TotalSamples - data.samples.Length, 0));
-            float[] frame = new float[data.samples.Length * reader.Channels];
-            int read = reader.ReadSamples(frame, 0, frame.Length) / reader.Channels;
+            if (position < readerPosition || position > readerPosition + reader.SampleRate)
+                reader.SamplePosition = readerPosition = Math.Min(position, reader.TotalSamples);
+            for (int skipped = 1; readerPosition < position && skipped > 0; readerPosition += skipped)
+                skipped = Read((int)Math.Min(position - readerPosition, data.samples.Length));
+            int read = Read(data.samples.Length);
+            readerPosition += read;
             for (int i = 0; i < data.samples.Length; i++)
             {
                 data.samples[i] = i < read ? frame[i * reader.Channels] : 0;
                 data.frequencies[i] = Math.Abs(data.samples[i]);
             }
+        }
+
+        /// <summary>Decodes up to count samples of every channel into frame; returns how many.</summary>
+        static int Read(int count)
+        {
+            if (frame.Length < count * reader.Channels)
+                frame = new float[count * reader.Channels];
+            return reader.ReadSamples(frame, 0, count * reader.Channels) / reader.Channels;
         }
     }
 }
