@@ -1638,7 +1638,6 @@ namespace Xbox360Game1
             // avoid a division by zero.
             if (olTime != 0)
                 olTime = 1000.0f / olTime;
-            if (thety++ % 30 == 0) System.Console.WriteLine("fps " + olTime + " pos " + CarObject.Position + " vel " + CarObject.Velocity.Length());
             
             device.SetRenderTarget(OurContent.shadowTarget);
             device.Clear(ClearOptions.Target | ClearOptions.DepthBuffer, Color.Black, 1.0f, 0);

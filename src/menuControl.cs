@@ -723,9 +723,10 @@ namespace Xbox360Game1
 
         /// <summary>
         /// Reads the pad, moves every window's animation on, and hands the input to the active
-        /// window. When that window answers with another one, the new window becomes active and
-        /// is returned as the selection; otherwise null is returned. Choosing Resume Race leaves
-        /// the menus for play.
+        /// window. When that window answers with another one, the new window becomes active.
+        /// The active window is returned as the selection, every frame, so Game1 sees which
+        /// window the player is on and which one they came from. Choosing Resume Race leaves the
+        /// menus for play.
         /// </summary>
         public MenuWindow MenuInput(GameTime gameTime, KeyboardState currentKeyboardState, KeyboardState previousKeyboardState)
         {
@@ -737,13 +738,13 @@ namespace Xbox360Game1
                 window.Update(gameTime.ElapsedGameTime.TotalMilliseconds);
 
             newActive = activeMenu.ProcessInput(previousGamePadState, currentGamePadState, previousKeyboardState, currentKeyboardState);
-            if (newActive == null || newActive == activeMenu)
-                return null;
-
-            activeMenu = newActive;
-            activeMenu.WakeUp();
-            if (activeMenu == resumeGameMenu)
-                menusRunning = false;
+            if (newActive != null && newActive != activeMenu)
+            {
+                activeMenu = newActive;
+                activeMenu.WakeUp();
+                if (activeMenu == resumeGameMenu)
+                    menusRunning = false;
+            }
             return activeMenu;
         }
 

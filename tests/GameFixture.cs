@@ -40,7 +40,17 @@ namespace Xbox360Game1.Tests
             Game = new Game1();
             keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             SetActive(true);
-            Frames(1);
+            Assert.True(Until(() => profile.profileLoaded && Settled && Menus.activeMenu == Menus.menuMain), "the profile was not loaded");
+        }
+
+        /// <summary>No storage request is waiting or under way.</summary>
+        public bool Settled
+        {
+            get
+            {
+                return profile.devicePending == 0 && !profile.saveRequest && !profile.loadRequest && !profile.filesRequest
+                    && !profile.showSelector && Menus.activeMenu.runningState == WindowState.Active;
+            }
         }
 
         public menuControl Menus { get { return OurContent.menuControl; } }

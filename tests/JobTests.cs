@@ -1,31 +1,363 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Media;
+using Nuclex.Input.Devices;
 using Xunit;
 
 namespace Xbox360Game1.Tests
 {
     /// <summary>
-    /// The jobs a player does, in the order a player does them, on one running game.
+    /// The jobs a player does, in the order a player does them, on one running game, with the
+    /// rules they rest on tested where the game has brought them about.
     /// </summary>
     [Collection("game")]
     public class JobTests
     {
         readonly GameFixture game;
+        readonly menuControl menus;
 
         public JobTests(GameFixture fixture)
         {
             game = fixture;
+            menus = fixture.Menus;
+        }
+
+        string ProfileFile
+        {
+            get { return Path.Combine(GameFixture.Storage, "Desert Hopper", "Player.sav"); }
+        }
+
+        Atv Player
+        {
+            get { return game.Get<Atv>("CarObject"); }
+        }
+
+        List<GameObject> Scenery
+        {
+            get { return game.Get<List<GameObject>>("ourGameObjects"); }
+        }
+
+        /// <summary>Highlights a row of the active menu and chooses it with Enter.</summary>
+        void Open(int row, MenuWindow expected)
+        {
+            menus.activeMenu.selectedItem = row;
+            game.Choose(Keys.Enter, expected);
+        }
+
+        void StartFirstMission()
+        {
+            Assert.True(game.Until(() => game.Settled));
+            if (menus.activeMenu != menus.menuOptions)
+                Open(0, menus.menuOptions);
+            menus.menuOptions.selectedItem = 0;
+            MenuWindow.MenuItem row = menus.menuOptions.itemList[0];
+            row.itemSelectionIndex = 0;
+            menus.menuOptions.itemList[0] = row;
+            game.Press(Keys.Enter);
+            Assert.True(game.Until(() => !menus.menusRunning, 60), "the mission did not load");
+            game.Press(Keys.K);
+            Assert.True(game.Until(() => Player.theStates.running), "the race did not start");
+        }
+
+        /// <summary>Stops the physics and timer workers from stepping, as a paused game does.</summary>
+        void HoldWorld()
+        {
+            profile.isPaused = true;
+            Assert.True(game.Until(() => !game.Get<bool>("threadSwitch") && !Timer2.threadSwitch, 5));
+        }
+
+        void Step(int steps)
+        {
+            Innovation.Physics physics = game.Get<Innovation.Physics>("ourPhysics");
+            for (int i = 0; i < steps; i++)
+            {
+                foreach (Atv car in game.Get<List<Atv>>("CarObjects"))
+                    car.doPhysics2(0.0133f);
+                physics.PhysicsSystem.Integrate(0.0133f);
+            }
         }
 
         [Fact]
         public void J01_StartShowsMainMenuThatKeysAndPadMove()
         {
-            Assert.True(game.Until(() => game.Menus.activeMenu == game.Menus.menuMain && game.Menus.menuMain.runningState == WindowState.Active));
+            Assert.Same(menus.menuMain, menus.activeMenu);
             game.Press(Keys.Down);
-            Assert.Equal(1, game.Menus.menuMain.selectedItem);
+            Assert.Equal(1, menus.menuMain.selectedItem);
             game.Hold(Keys.W, 12);
-            Assert.Equal(0, game.Menus.menuMain.selectedItem);
+            Assert.Equal(0, menus.menuMain.selectedItem);
+        }
+
+        [Fact]
+        public void J02_SignedInProfileIsWrittenAndReadBack()
+        {
+            Assert.Equal("Player", profile.currentProfile.filename);
+            Assert.Contains("<filename>Player</filename>", File.ReadAllText(ProfileFile));
+
+            File.WriteAllText(ProfileFile, File.ReadAllText(ProfileFile).Replace("<numVictory>0</numVictory>", "<numVictory>7</numVictory>"));
+            profile.loadRequest = true;
+            Assert.True(game.Until(() => profile.currentProfile.numVictory == 7 && game.Settled));
+        }
+
+        [Fact]
+        public void J03_OptionsAreSavedOnLeavingOptionsAndRestored()
+        {
+            Open(3, menus.gameOptions);
+            Open(1, menus.audioVideo);
+            menus.audioVideo.selectedItem = 4;
+            game.Press(Keys.Right);
+            game.Choose(Keys.Escape, menus.gameOptions);
+            game.Choose(Keys.Escape, menus.menuMain);
+            Assert.True(game.Until(() => game.Settled && File.ReadAllText(ProfileFile).Contains("<difficulty>1</difficulty>")));
+
+            MenuWindow.MenuItem row = menus.audioVideo.itemList[4];
+            row.itemSelectionIndex = 0;
+            menus.audioVideo.itemList[4] = row;
+            profile.loadRequest = true;
+            Assert.True(game.Until(() => game.Settled && menus.audioVideo.itemList[4].itemSelectionIndex == 1));
+        }
+
+        [Fact]
+        public void J04_ControlsAndCreditsOpenAndReturnWithPadButtons()
+        {
+            menus.menuMain.selectedItem = 1;
+            game.Choose(Keys.J, menus.controlHelp2);
+            game.Choose(Keys.J, menus.menuMain);
+            menus.menuMain.selectedItem = 2;
+            game.Choose(Keys.Enter, menus.audioScreen);
+            game.Choose(Keys.K, menus.menuMain);
+        }
+
+        [Fact]
+        public void J05_MissionSelectionListsCampaignsAndTrialPlaysOnlyFirstMissions()
+        {
+            Open(0, menus.menuOptions);
+            Assert.Equal(new[] { "Desert Run", "Dune Sea", "Red Canyon", "Night Rally", "Main Menu" }, menus.menuOptions.itemList.Select(i => i.itemText));
+            Assert.Equal(new[] { "Dune Lap", "Kidney Bowl" }, menus.menuOptions.itemList[0].itemSelection);
+            Assert.Equal(2, menus.ourLevels[3].Count);
+
+            menus.menuOptions.selectedItem = 0;
+            game.Press(Keys.Right);
+            game.Press(Keys.Enter);
+            game.Frames(5);
+            Assert.Same(menus.menuOptions, menus.activeMenu);
+
+            ExtendedGamePadState pad = new ExtendedGamePadState();
+            KeyboardState enter = new KeyboardState(Keys.Enter);
+            Guide.trialMode = false;
+            try
+            {
+                Assert.Same(menus.columnFreeRoamMode, menus.menuOptions.ProcessInput(pad, pad, new KeyboardState(), enter));
+                menus.menuOptions.runningState = WindowState.Active;
+            }
+            finally { Guide.trialMode = true; }
+
+            string[] descriptions = menus.menuOptions.itemList[0].itemDescription;
+            string kept = descriptions[0];
+            descriptions[0] = kept + " Demo version.";
+            game.Press(Keys.Left);
+            Assert.Same(menus.menuOptions, menus.menuOptions.ProcessInput(pad, pad, new KeyboardState(), enter));
+            descriptions[0] = kept;
+
+            game.Press(Keys.Enter);
+            Assert.True(game.Until(() => menus.activeMenu == menus.starting));
+        }
+
+        [Fact]
+        public void J06_MissionIsPlayedAgainstComputerDrivers()
+        {
+            Assert.True(game.Until(() => !menus.menusRunning, 60), "the mission did not load");
+            Assert.Equal(4, game.Get<List<Atv>>("CarObjects").Count);
+            Assert.Contains(Scenery, o => o is Fire);
+            Assert.Contains(Scenery, o => o is Prize);
+            Assert.Contains(Scenery, o => o is Sign1);
+            game.Press(Keys.K);
+            Assert.True(game.Until(() => Player.theStates.running), "the race did not start");
+
+            Atv rival = game.Get<List<Atv>>("CarObjects")[1];
+            Vector3 start = Player.Position, rivalStart = rival.Position;
+            game.Hold(Keys.W, 30);
+            Assert.True(Vector3.Dot(Player.Position - start, Player.Orientation.Right) > 2, "the throttle did not move the buggy forward");
+            Assert.True(Vector3.Distance(rival.Position, rivalStart) > 2, "the computer driver did not drive");
+            game.Hold(Keys.D, 2);
+            Assert.True(Player.Steer < 0);
+            Assert.InRange(Player.leadPosition, 1, 4);
+        }
+
+        [Fact]
+        public void J07_DroppedBuggyComesToRestWithoutNaNs()
+        {
+            HoldWorld();
+            Atv car = Player;
+            HeightMapInfo ground = game.Get<HeightMapInfo>("heightMapInfo");
+            Vector3 spot = OurContent.OldTerrain.floor[5].theData;
+            car.Position = new Vector3(spot.X, ground.GetHeight(spot) + 3, spot.Z);
+            car.Velocity = Vector3.Zero;
+            car.theCar.Body.AngularVelocity = Vector3.Zero;
+            car.theCar.Car.Accelerate = 0;
+            game.Get<Innovation.Physics>("ourPhysics").PhysicsSystem.Integrate(0);
+            car.doPhysics2(0);
+            Step(200);
+            Assert.InRange(car.Position.Y - ground.GetHeight(car.Position), 0.6f, 1.4f);
+            Assert.True(car.Velocity.Length() < 1.5f);
+            Assert.True(car.theCar.Car.allOnGround);
+        }
+
+        [Fact]
+        public void J07_FireDamagesTheBuggyAndStaysPut()
+        {
+            HoldWorld();
+            Fire fire = Scenery.OfType<Fire>().First();
+            Vector3 firePlace = fire.Position;
+            float damage = Player.damage;
+            Player.Position = firePlace;
+            Player.Velocity = Vector3.Zero;
+            Step(3);
+            Assert.True(Player.damage > damage);
+            Assert.Equal(firePlace, fire.Position);
+        }
+
+        [Fact]
+        public void J07_HappyPrizeHidesOnContactAndScores()
+        {
+            HoldWorld();
+            Prize prize = Scenery.OfType<Prize>().First(p => p.animal == 23);
+            float bonus = OurContent.airTime;
+            Player.Position = prize.Position;
+            Step(1);
+            prize.Update(new GameTime());
+            Assert.False(prize.alive);
+            Assert.True(OurContent.airTime >= bonus + 1);
+        }
+
+        [Fact]
+        public void J07_UpsideDownBuggyGetsRollOverPenalty()
+        {
+            HoldWorld();
+            Atv car = Player;
+            List<string> said = new List<string>();
+            Atv.Warning game1 = car.warning;
+            car.warning = (id, lap, message) => { said.Add(message); game1(id, lap, message); };
+            car.alive = true;
+            car.theStates.running = true;
+            car.Orientation = Matrix.CreateRotationX(MathHelper.Pi);
+            car.doPhysics2(0.0133f);
+            car.warning = game1;
+            Assert.Contains("Roll Over, 3 sec. penalty.", said);
+            Assert.False(car.alive);
+            car.resetCar();
+            car.doPhysics2(0.0133f);
+            Assert.True(car.alive);
+        }
+
+        [Fact]
+        public void J08_CameraViewsCycleParticlesAndSunWork()
+        {
+            profile.isPaused = false;
+            int view = profile.currentProfile.camView;
+            game.Press(Keys.C);
+            Assert.Equal((view + 1) % 4, profile.currentProfile.camView);
+            Assert.Equal(profile.currentProfile.camView, menus.gamePlay.itemList[1].itemSelectionIndex);
+            game.Press(Keys.F10);
+            Assert.True(game.Get<bool>("active3D"));
+            game.Press(Keys.F10);
+
+            ParticleSystem dust = Player.dustG;
+            for (int i = 0; i < 1010; i++)
+                dust.AddParticle(Player.Position, Vector3.Up);
+            Assert.Equal(1000, dust.ParticleCount);
+            dust.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(6)));
+            Assert.Equal(0, dust.ParticleCount);
+
+            LensFlareComponent sun = game.Get<TerrainMap>("ourTerrain").lensFlare;
+            Assert.Equal(@"Textures\lensflare\glow", sun.glow.Name);
+            Assert.Equal(Vector3.Normalize(OurContent.OldTerrain.sunPosition), sun.LightDirection);
+            LensFlareComponent moon = new LensFlareComponent(game.Game, "glow2");
+            game.Game.Components.Add(moon);
+            Assert.Equal(@"Textures\lensflare\glow2", moon.glow.Name);
+            game.Game.Components.Remove(moon);
+        }
+
+        [Fact]
+        public void J09_PauseResumeFocusAndEndRace()
+        {
+            int ticks = 0;
+            Timer3 timer = Timer2.TimerGet(20);
+            timer.Elapsed += (s, e) => { if (s != null) ticks++; };
+            timer.Enabled = true;
+            Assert.True(game.Until(() => ticks > 2, 5), "the race's timer did not fire");
+
+            game.Press(Keys.P);
+            Assert.True(game.Until(() => menus.activeMenu == menus.pauseMenu));
+            int paused = ticks;
+            game.Frames(10);
+            Assert.Equal(paused, ticks);
+            menus.pauseMenu.selectedItem = 2;
+            game.Press(Keys.Enter);
+            Assert.True(game.Until(() => !menus.menusRunning));
+            Assert.True(game.Until(() => ticks > paused + 2, 5), "the timer did not resume");
+
+            game.SetActive(false);
+            game.Frames(3);
+            Vector3 still = Player.Position;
+            int unfocused = ticks;
+            Thread.Sleep(300);
+            game.Frames(3);
+            Assert.True(profile.isPaused);
+            Assert.Equal(still, Player.Position);
+            Assert.Equal(unfocused, ticks);
+            game.SetActive(true);
+
+            game.Press(Keys.P);
+            Assert.True(game.Until(() => menus.activeMenu == menus.pauseMenu && menus.pauseMenu.runningState == WindowState.Active));
+            Open(0, menus.confirmMenu);
+            Open(0, menus.menuOptions);
+        }
+
+        [Fact]
+        public void J10_WinningSelectsNextMissionAndSavesProgress()
+        {
+            StartFirstMission();
+            game.Press(Keys.Q);
+            Assert.True(game.Until(() => menus.menusRunning && menus.activeMenu == menus.menuOptions));
+            Assert.Equal(1, menus.menuOptions.itemList[0].itemSelectionIndex);
+            Assert.Equal(2, profile.currentProfile.mission[0]);
+            Assert.True(game.Until(() => game.Settled && File.ReadAllText(ProfileFile).Contains("<int>2</int>")));
+            game.Press(Keys.Escape);
+            game.Choose(Keys.Escape, menus.menuMain);
+        }
+
+        [Fact]
+        public void J11_MusicPlaysMovesOnAndStops()
+        {
+            Assert.True(game.Until(() => MediaPlayer.State == MediaState.Playing && OurContent.audioSum != 0));
+            MediaPlayer.Stop();
+            Assert.True(game.Until(() => MediaPlayer.State == MediaState.Playing), "the next song did not start");
+
+            Open(3, menus.gameOptions);
+            Open(1, menus.audioVideo);
+            menus.audioVideo.selectedItem = 2;
+            game.Press(Keys.Right);
+            Assert.True(game.Until(() => MediaPlayer.State == MediaState.Stopped));
+            game.Press(Keys.Left);
+            Assert.True(game.Until(() => MediaPlayer.State == MediaState.Playing));
+            game.Choose(Keys.Escape, menus.gameOptions);
+            game.Choose(Keys.Escape, menus.menuMain);
+            Assert.True(game.Until(() => game.Settled));
+        }
+
+        [Fact]
+        public void J12_ExitAfterConfirmingClosesTheGame()
+        {
+            Open(4, menus.finalizeMenu);
+            menus.finalizeMenu.selectedItem = 0;
+            game.Press(Keys.Enter);
+            Assert.True(game.Get<bool>("leave"));
         }
     }
 }
