@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
@@ -30,7 +31,7 @@ namespace Xbox360Game1.Tests
 
         string ProfileFile
         {
-            get { return Path.Combine(GameFixture.Storage, "Desert Hopper", "Player.sav"); }
+            get { return Directory.GetFiles(GameFixture.Storage, "Player.sav", SearchOption.AllDirectories).Single(); }
         }
 
         Atv Player
@@ -65,11 +66,11 @@ namespace Xbox360Game1.Tests
             Assert.True(game.Until(() => Player.theStates.running), "the race did not start");
         }
 
-        /// <summary>Stops the physics and timer workers from stepping, as a paused game does.</summary>
+        /// <summary>Stops the physics and timer workers from stepping, as a game out of focus does.</summary>
         void HoldWorld()
         {
-            profile.isPaused = true;
-            Assert.True(game.Until(() => !game.Get<bool>("threadSwitch") && !Timer2.threadSwitch, 5));
+            game.SetActive(false);
+            Assert.True(game.Until(() => profile.isPaused && !game.Get<bool>("threadSwitch") && !Timer2.threadSwitch, 5));
         }
 
         void Step(int steps)
@@ -243,6 +244,8 @@ namespace Xbox360Game1.Tests
             List<string> said = new List<string>();
             Atv.Warning game1 = car.warning;
             car.warning = (id, lap, message) => { said.Add(message); game1(id, lap, message); };
+            car.resetCar();
+            car.doPhysics2(0.0133f);
             car.alive = true;
             car.theStates.running = true;
             car.Orientation = Matrix.CreateRotationX(MathHelper.Pi);
@@ -258,7 +261,7 @@ namespace Xbox360Game1.Tests
         [Fact]
         public void J08_CameraViewsCycleParticlesAndSunWork()
         {
-            profile.isPaused = false;
+            game.SetActive(true);
             int view = profile.currentProfile.camView;
             game.Press(Keys.C);
             Assert.Equal((view + 1) % 4, profile.currentProfile.camView);
@@ -320,10 +323,15 @@ namespace Xbox360Game1.Tests
         }
 
         [Fact]
-        public void J10_WinningSelectsNextMissionAndSavesProgress()
+        public void J10_FinishedRaceShowsResultsThenNextMissionIsSelectedAndSaved()
         {
             StartFirstMission();
-            game.Press(Keys.Q);
+            typeof(Game1).GetMethod("lapEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game.Game, new object[] { 1, OurContent.numLaps, "" });
+            Data results = game.Get<Data>("missionData");
+            Assert.True(results.endGame && !results.isMissionRunning);
+            List<Data.missionList> panel = (List<Data.missionList>)typeof(Data).GetField("theList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(results);
+            Assert.Contains(panel, line => line.text1.StartsWith("Total score: "));
+            game.Press(Keys.K);
             Assert.True(game.Until(() => menus.menusRunning && menus.activeMenu == menus.menuOptions));
             Assert.Equal(1, menus.menuOptions.itemList[0].itemSelectionIndex);
             Assert.Equal(2, profile.currentProfile.mission[0]);

@@ -1,6 +1,6 @@
 // Part of the stand-ins for XNA's GamerServices and Storage (which MonoGame lacks): an
 // asynchronous call that completes on a worker thread, as XNA's did, after the short delay a
-// console device takes to answer.
+// console device takes to answer, or at once where the answer is already at hand.
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,10 +13,11 @@ namespace Microsoft.Xna.Framework.GamerServices
         readonly ManualResetEvent done = new ManualResetEvent(false);
         object result;
         Exception error;
+        bool synchronous;
 
         public object AsyncState { get; private set; }
         public WaitHandle AsyncWaitHandle { get { return done; } }
-        public bool CompletedSynchronously { get { return false; } }
+        public bool CompletedSynchronously { get { return synchronous; } }
         public bool IsCompleted { get; private set; }
 
         public static IAsyncResult Start(Func<object> work, AsyncCallback callback, object state)
@@ -30,6 +31,15 @@ namespace Microsoft.Xna.Framework.GamerServices
                 operation.done.Set();
                 if (callback != null) callback(operation);
             });
+            return operation;
+        }
+
+        /// <summary>A call whose answer is known at once; the callback runs before this returns.</summary>
+        public static IAsyncResult Completed(object value, AsyncCallback callback, object state)
+        {
+            AsyncOperation operation = new AsyncOperation { AsyncState = state, result = value, synchronous = true, IsCompleted = true };
+            operation.done.Set();
+            if (callback != null) callback(operation);
             return operation;
         }
 

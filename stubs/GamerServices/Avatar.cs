@@ -27,7 +27,9 @@ namespace Microsoft.Xna.Framework.GamerServices
         public static IAsyncResult BeginGetFromGamer(Gamer gamer, AsyncCallback callback, object state)
         {
             if (gamer == null) throw new ArgumentNullException("gamer");
-            return AsyncOperation.Start(() => new AvatarDescription(), callback, state);
+            // The signed-in gamer's avatar is local, so the answer comes at once, as the buggy's
+            // Update relies on.
+            return AsyncOperation.Completed(new AvatarDescription(), callback, state);
         }
 
         public static AvatarDescription EndGetFromGamer(IAsyncResult result)
