@@ -14,7 +14,7 @@ namespace Xbox360Game1
     /// Drives the animated pop-up panel. Lines are built into theList, revealed one character per
     /// tick, and the panel slides in and out under the timers.
     /// </summary>
-    class Data : IDisposable
+    public class Data : IDisposable
     {
         /// <summary>
         /// One panel line. text1 and text2 are the full texts; text3 and text4 are the parts
@@ -667,12 +667,13 @@ namespace Xbox360Game1
         {
             if (endGame)
                 return;
-            // Complete may replace this texture, depending on the text.
-            warning = textu;
             // Messages that mention "system" or "upgrade" are counted into the saved objectives.
             if (targets !=null && targets != "" && (targets.Contains("system")|| targets.Contains("upgrade")))
                 obs.upgrades++;
             Complete(targets);
+            // Complete may choose a texture for the text; otherwise this one is shown.
+            if (warning == null)
+                warning = textu;
         }       
 
         /// <summary>
@@ -687,7 +688,8 @@ namespace Xbox360Game1
             menuSound = OurContent.soundBank2.GetCue("menu_change");
             }
             catch{}
-            menuSound.Play();
+            if (menuSound != null)
+                menuSound.Play();
 
             openWindow.Y = 0f;
             furtherAmount = 0;
@@ -771,15 +773,13 @@ namespace Xbox360Game1
                 System.IO.Directory.CreateDirectory(Content.RootDirectory + "/DataTest");
             }
 
-            // Create the file.
-            FileStream stream = File.Open(Content.RootDirectory + "/DataTest" + "/record.xml", FileMode.Create);
-
+            // Create the file; it is closed even when serializing fails.
+            using (FileStream stream = File.Open(Content.RootDirectory + "/DataTest" + "/record.xml", FileMode.Create))
+            {
                 // Convert the object to XML data and put it in the stream.
                 XmlSerializer serializer = new XmlSerializer(typeof(missionObjectives));
                 serializer.Serialize(stream, obs);
-
-                // Close the file.
-                stream.Close();
+            }
 		}
     }
 

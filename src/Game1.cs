@@ -43,7 +43,7 @@ namespace Xbox360Game1
 
         private bool hudActive = true;
 
-        private bool threadSwitch = false, threadSwitch3 = false, threadSwitch4 = false, threadSwitch5=false;
+        private volatile bool threadSwitch = false, threadSwitch3 = false, threadSwitch4 = false, threadSwitch5=false;
         
         private KeyboardState previousKeyboardState, currentKeyboardState;
         private MouseState originalMouseState, currentMouseState, previousMouseState;
@@ -545,11 +545,11 @@ namespace Xbox360Game1
             }
 
             // Strips every game component except the audio component, so music survives the change
-            // of mission. The GamerServicesComponent and ThreadManager added in the constructor
-            // are removed here too.
+            // of mission, and the GamerServicesComponent and ThreadManager added in the
+            // constructor, which the game needs for its whole run.
             for (int m =this.Components.Count-1; m >=0; m--)
             {
-                if (this.Components.IndexOf(OurContent.theAudio) != m)
+                if (this.Components.IndexOf(OurContent.theAudio) != m && !(this.Components[m] is GamerServicesComponent) && this.Components[m] != tmgr2)
                     this.Components.RemoveAt(m);
             }
             ourGameObjects.Clear();
@@ -711,8 +711,8 @@ namespace Xbox360Game1
             tester = "";
             profile.isPaused = true;
             Timer2.TimerPause();
-            // Spin until the timer, physics and third worker flags drop, so none of them runs
-            // during teardown.
+            // Spin until the timer, physics and third worker flags drop, then stop the physics and
+            // timer threads, so none of them runs during teardown.
             while (Timer2.threadSwitch)
             {
 
@@ -729,6 +729,8 @@ namespace Xbox360Game1
             {
                 tmgr2.KillThread(threadIndex);
                 threadIndex = -1;
+                tmgr2.KillThread(timerthreadIndex);
+                timerthreadIndex = -1;
             }
            
             newGame();
@@ -1371,12 +1373,9 @@ namespace Xbox360Game1
                                     
                                         ourPhysics.PhysicsSystem.Integrate(oldTime);
                                     stopTime = DateTime.Now;
-                                    // The next step length is derived from how long this Integrate
-                                    // call took, scaled by 1/750. For example, a 15 ms integration
-                                    // gives a step of 0.02 s. Milliseconds is only the millisecond
-                                    // component of the TimeSpan, so a call of one second or more
-                                    // wraps.
-                                    oldTime = (((float)(stopTime - startTime).Milliseconds)) / (750f);
+                                    // The next step is as long as the real time since the previous
+                                    // call of this worker, e.g. 0.012 s after 12 ms.
+                                    oldTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
                                 }
                             }
                         }
@@ -1452,7 +1451,9 @@ namespace Xbox360Game1
             {
                 if (!allComplete)
                 {
-                    if (lastMission == currentMission)
+                    // Progress is recorded only when this last mission is the furthest unlocked
+                    // one, so a replay of a finished campaign changes nothing.
+                    if (lastMission == currentMission && profile.currentProfile.mission[campaign] == lastMission + 1)
                     {
                         profile.currentProfile.campaignText = menus.menuOptions.itemList[campaign].itemText;
                         profile.currentProfile.missionText = menus.menuOptions.itemList[campaign].itemSelection[0];

@@ -55,6 +55,14 @@ namespace Xbox360Game1
             {
                 theNum = 0;
                 ourSongs = new List<Tunes>();
+                // Repeat is off, so when a song stops, this state-change handler picks the next
+                // track. It and the visualization buffer are set up before the loads, so a song
+                // or texture that fails to load leaves Update working.
+                MediaPlayer.MediaStateChanged += new EventHandler<EventArgs>(Update2);
+                MediaPlayer.IsRepeating = false;
+
+
+                OurContent.vd = new VisualizationData();
                  ourSongs.Add(new Tunes(Cont.Load<Song>("Audio\\Myriads"), "Myriads", "Nocturnal Sun"));                
                 ourSongs.Add(new Tunes(Cont.Load<Song>("Audio\\Call to Me"), "Call to Me Instrumental", "Nocturnal Sun"));   
 
@@ -64,14 +72,6 @@ namespace Xbox360Game1
                 spriteBatch = sprite;
                 spriteFont = Font;
                 menuSelect = Content.Load<Texture2D>("Textures\\menu\\intro");
-
-                // Repeat is off, so when a song stops, this state-change handler picks the next
-                // track.
-                MediaPlayer.MediaStateChanged += new EventHandler<EventArgs>(Update2);
-                MediaPlayer.IsRepeating = false;
-
-
-                OurContent.vd = new VisualizationData();
             }
 
             catch

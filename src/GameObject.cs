@@ -119,7 +119,6 @@ namespace Xbox360Game1
             theBullet = null;
             listener = null;
             emitter = null;
-            heightMapInfo = null;
             camera = null;
             carModel = null;
             random = null;
@@ -140,8 +139,9 @@ namespace Xbox360Game1
             if (heightMapInfo != null)
             {
                 // Looks one second ahead. If that point leaves the heightmap, velocity becomes a
-                // unit vector pointing back, e.g. (20,0,0) → (-1,0,0).
-                if (!heightMapInfo.IsOnHeightmap(Position + 1f * Velocity))
+                // unit vector pointing back, e.g. (20,0,0) → (-1,0,0). A resting object has no
+                // direction to turn back, so it keeps its zero velocity.
+                if (!heightMapInfo.IsOnHeightmap(Position + 1f * Velocity) && Velocity != Vector3.Zero)
                 {
                     Velocity = -Vector3.Normalize(Velocity);
 

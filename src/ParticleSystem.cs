@@ -342,6 +342,8 @@ namespace Xbox360Game1
         public void FireGunHelo(Vector3 pos, Vector3 vel, Vector3 offset)
         {
             trailEmitter = null;
+            position = pos;
+            velocity = vel;
             // Emits 500 particles per second from pos. Setting trail to true also turns on the
             // per-frame trail in Update.
             trailEmitter = new ParticleEmitter(projectileTrailParticles, trailParticlesPerSecond, pos);

@@ -72,7 +72,7 @@ namespace Xbox360Game1
                 bumpmapEffect.Parameters["xTex"].SetValue(1.0f);
                 bumpmapEffect.Parameters["LightColor"].SetValue(sun2 * 1.25f);
 
-                theBullet = new PhysicsActor(null, new SphereObject(scale.X,translation, Vector3.Zero));
+                theBullet = new PhysicsActor(null, new SphereObject(this.scale.X,translation, Vector3.Zero));
                 // Tilts the body a quarter turn about X, then turns it by the requested yaw.
                 theBullet.PhysicsObject.Body.Orientation *= Matrix.CreateRotationX((float)Math.PI / 2) * Matrix.CreateRotationY(rotation.Y);
                 theBullet.PhysicsObject.CollisionSkin.callbackFn += new CollisionCallbackFn(handleCollisionDetection);
@@ -95,7 +95,7 @@ namespace Xbox360Game1
                 // Rest orientation kept so each frame's wobble is applied from a fixed base rather
                 // than compounded.
                 oldOrientation = theBullet.PhysicsObject.Body.Orientation;
-                oldAngle = 2.0f * Orientation.Left + 0.0f*Orientation.Forward;                   
+                oldAngle = Orientation.Left + 0.0f*Orientation.Forward;                   
         }
 
         public override void Initialize()

@@ -98,10 +98,12 @@ namespace Xbox360Game1
             base.Initialize();
         }
 
+        /// <summary>
+        /// The face texture comes from the game's content manager and other signs share it, so it
+        /// is only let go here, not disposed.
+        /// </summary>
         public void Unload()
         {
-            if (sign != null)
-                sign.Dispose();
             sign = null;
             base.Unload();
         }

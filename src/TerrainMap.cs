@@ -250,8 +250,8 @@ namespace Xbox360Game1
 
             theBox = Content.Load<Model>(@"Models\ig_box");
 
-            if (OurContent.OldTerrain.skybox.Contains("moon")) lensFlare = new LensFlareComponent(game, "glow2");
-            else if (OurContent.OldTerrain.skybox.Contains("Saturn")) lensFlare = new LensFlareComponent(game, "glow3");
+            if (OurContent.OldTerrain.skybox != null && OurContent.OldTerrain.skybox.Contains("moon")) lensFlare = new LensFlareComponent(game, "glow2");
+            else if (OurContent.OldTerrain.skybox != null && OurContent.OldTerrain.skybox.Contains("Saturn")) lensFlare = new LensFlareComponent(game, "glow3");
             else lensFlare = new LensFlareComponent(game);
             game.Components.Add(lensFlare);
             lensFlare.sunColor = OurContent.OldTerrain.sunColor;
@@ -796,8 +796,9 @@ namespace Xbox360Game1
 
         /// <summary>
         /// Reads height from the red channel (scaled by 0.2, so 0..51) and base shade from the blue
-        /// channel, clamped to at least 0.15. Because heightData is filled in place, reads of
-        /// mirrored cells can see values that were already modified.
+        /// channel, clamped to at least 0.15. The edges are blended in a second pass, once every
+        /// cell is read; because that pass works in place, reads of mirrored cells can see values
+        /// that were already blended.
         /// </summary>
         private float[,] LoadHeightData(Texture2D heightMap)
         {
@@ -827,7 +828,11 @@ namespace Xbox360Game1
                     heightData[x, y] *= 0.2f;
 
                     shade[x,y] = MathHelper.Clamp(heightMapColors[x + y * terrainWidth].B / 255f, 0.15f, 1);
+                }
 
+            for (int x = 0; x < terrainWidth; x++)
+                for (int y = 0; y < terrainLength; y++)
+                {
                     // Only the far edges (the last 21 columns or rows) are blended toward the
                     // mirrored cell on the opposite side. This makes height match across the wrap.
                     // For example, at x = terrainWidth-1 the weight is 21/21, so the cell takes
@@ -1001,10 +1006,13 @@ namespace Xbox360Game1
                     int index = x + y * terrainWidth;
 
                     // Texture layers repeat in bands of 6*bandHeight in height. When tileSizeMod
-                    // is 2 or more, it is reduced by 2 here and in line 1116. With tileSizeMod 2
-                    // the divisor becomes 0 and bandHeight is infinite.
+                    // is 2 or more, it is reduced by 2 here and after the track is carved. A
+                    // modifier of 0 (tileSizeMod 0 or 2) gives one endless band, so the first
+                    // layer covers every height; the band is kept finite so the weights stay
+                    // numbers.
                     float bandHeight = 12f / level.tileSizeMod;
                     if (level.tileSizeMod >= 2) bandHeight = 12f / (level.tileSizeMod - 2);
+                    if (float.IsInfinity(bandHeight)) bandHeight = float.MaxValue / 12;
                     float band = heightData[x, y] % (6 * bandHeight);
 
                     terrainVertices[index].shade = 0;
@@ -1144,7 +1152,7 @@ namespace Xbox360Game1
                                     if (blend != 1 && terrainVertices[index].shade == 1)
                                         terrainVertices[index].Position.Y = point.Y * blend + terrainVertices[index].Position.Y * (1 - blend);
                                     else
-                                        terrainVertices[index].Position.Y = point.Y * blend + trackPoints[count % trackPoints.Count].Y + heightData[px, pz] * (1 - blend);
+                                        terrainVertices[index].Position.Y = point.Y * blend + heightData[px, pz] * (1 - blend);
                                 }
                                 else if (px > 1 && px < terrainWidth - 2 && pz > 1 && pz < terrainLength - 2)
                                 {
@@ -1176,7 +1184,8 @@ namespace Xbox360Game1
                             terrainVertices[index].TexWeights.Normalize();
                         }
 
-                        if (blend != 1) terrainVertices[index].Position.Y = SmoothedHeight(px, pz);
+                        // Border cells lack the neighbours SmoothedHeight reads.
+                        if (blend != 1 && px > 0 && px < terrainWidth - 1 && pz > 0 && pz < terrainLength - 1) terrainVertices[index].Position.Y = SmoothedHeight(px, pz);
                     }
                 }
             }
@@ -1306,8 +1315,9 @@ namespace Xbox360Game1
 
         /// <summary>
         /// Copies the rectangle [Ix, end) by [Iy, end) out of terrainVertices and tracks the
-        /// highest vertex in the hiPos field. Positions past the end of the full array are left as
-        /// default vertices, which happens on the last row and column of the far patches.
+        /// highest vertex in the hiPos field. Positions past the last column or row repeat the
+        /// edge vertex, which happens on the last row and column of the far patches when the
+        /// map size divides evenly into patches.
         /// </summary>
         private VertexMultitextured[] GetTerrainVertices(int Ix, int Iy, int subterrainWidth, int subterrainLength)
         {
@@ -1317,11 +1327,9 @@ namespace Xbox360Game1
             {
                 for (int y = Iy; y < subterrainLength; y++)
                 {
-                    if (x + y * terrainWidth < terrainVertices.Length)
-                    {
-                        vertices[x - Ix + (y - Iy) * (subterrainWidth - Ix)] = terrainVertices[x + y * terrainWidth];
-                        if (terrainVertices[x + y * terrainWidth].Position.Y > hiPos.Y) hiPos = terrainVertices[x + y * terrainWidth].Position;
-                    }
+                    int index = Math.Min(x, terrainWidth - 1) + Math.Min(y, terrainLength - 1) * terrainWidth;
+                    vertices[x - Ix + (y - Iy) * (subterrainWidth - Ix)] = terrainVertices[index];
+                    if (terrainVertices[index].Position.Y > hiPos.Y) hiPos = terrainVertices[index].Position;
                 }
             }
 
@@ -1492,12 +1500,13 @@ namespace Xbox360Game1
             terrainEffect.CurrentTechnique = terrainEffect.Techniques["ShadowMap"];
             terrainEffect.Parameters["depth"].SetValue(0f);
 
-            for (int i = 0; i < quadDivX; i++)
+            for (int i = 0; i < quadDivX + 2 * sideDepth; i++)
             {
-                for (int j = 0; j < quadDivY; j++)
+                for (int j = 0; j < quadDivY + 2 * sideDepth; j++)
                 {
                     if (quad[i, j].visible)
                     {
+                        terrainEffect.Parameters["offset"].SetValue(quad[i, j].place);
                         foreach (EffectPass pass in terrainEffect.CurrentTechnique.Passes)
                         {
                             pass.Apply();
@@ -2013,11 +2022,11 @@ namespace Xbox360Game1
             instanceVertexBuffer = null;
             shadowVertexBuffer = null;
             colorVertexBuffer = null;
-            // Only the core grid from [0..quadDivX) is walked. Ring patches that share buffers
-            // with core patches are covered by these disposals.
-            for (int i = 0; i < quadDivX; i++)
+            // The whole grid, ring included, is walked. Corner ring patches share their buffers
+            // with core patches, and disposing those again does nothing.
+            for (int i = 0; i < quadDivX + 2 * sideDepth; i++)
             {
-                for (int j = 0; j < quadDivY; j++)
+                for (int j = 0; j < quadDivY + 2 * sideDepth; j++)
                 {
                     if (quad[i, j].billboard != null) quad[i, j].billboard.Unload();
                     quad[i, j].billboard = null;

@@ -42,13 +42,13 @@ namespace Xbox360Game1
 
 
 
-        private static bool get = false;
+        private static volatile bool get = false;
 
-        private static bool pause = false;
+        private static volatile bool pause = false;
 
-        private static bool resume = false;
+        private static volatile bool resume = false;
 
-        private static bool kill = false;
+        private static volatile bool kill = false;
 
 
         private static Timer3 theTimer;
@@ -56,13 +56,13 @@ namespace Xbox360Game1
         private static int theTime = 0;
 
 
-        public static bool threadSwitch = false;
+        public static volatile bool threadSwitch = false;
 
 
 
         /// <summary>
-        /// Call once per frame. Each request flag set by a *2 method is serviced and cleared inside
-        /// the per-timer loop, after the timer at that index has run.
+        /// Call once per frame. After the timers have run, each request flag set by a *2 method is
+        /// serviced through the plain method and cleared, even while no timer exists.
         /// </summary>
         public static void actionTimer(GameTime gameTime)
         {
@@ -76,35 +76,38 @@ namespace Xbox360Game1
                     if (ourTimers[i].theTimer.Enabled && ourTimers[i].theTimer.sender2 != null && !profile.isPaused)
                         ourTimers[i].theTimer.doStuff(gameTime);
                     threadSwitch = false;
+                }
 
-                    if (get)
-                    {
-                        theTimer = TimerGet2(theTime);
-                        get = false;
-                    }
+                if (get)
+                {
+                    theTimer = TimerGet(theTime);
+                    get = false;
+                }
 
-                    if (pause)
-                    {
-                        TimerPause2();
-                        pause = false;
-                    }
+                if (pause)
+                {
+                    TimerPause();
+                    pause = false;
+                }
 
-                    if (resume)
-                    {
-                        TimerResume2();
-                        resume = false;
-                    }
+                if (resume)
+                {
+                    TimerResume();
+                    resume = false;
+                }
 
 
-                    if (kill)
-                    {
-                        TimerKill2();
-                        kill = false;
-                    }
+                if (kill)
+                {
+                    TimerKill();
+                    kill = false;
                 }
             }
-            catch
-            { }
+            catch (Exception e)
+            {
+                exc = e;
+                threadSwitch = false;
+            }
             
         }
 

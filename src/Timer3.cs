@@ -60,13 +60,13 @@ namespace Xbox360Game1
         /// <summary>
         /// Raises Elapsed on every call with the stopwatch milliseconds. The sender is this timer
         /// only if a tick arrived since the last call while a handler existed; otherwise it is
-        /// null. At least one Elapsed handler must be attached.
+        /// null. It is taken and cleared in one step, so a tick during the handler is kept for the
+        /// next call. At least one Elapsed handler must be attached.
         /// </summary>
         public void doStuff(GameTime gameTime)
         {
             ElapsedEventArgs eventArgs = new ElapsedEventArgs(stopwatch.ElapsedMilliseconds);
-            Elapsed(sender2, eventArgs);
-            sender2 = null;
+            Elapsed(System.Threading.Interlocked.Exchange(ref sender2, null), eventArgs);
         }
 
         public int Interval

@@ -101,11 +101,11 @@ namespace Xbox360Game1
             base.Initialize();
         }
 
+        /// <summary>
+        /// The glow texture is shared through the content manager, so it is only let go here.
+        /// </summary>
         public void Unload()
         {
-            if (m1Texture != null)
-                m1Texture.Dispose();
-
             m1Texture = null;
         }
 
@@ -129,7 +129,7 @@ namespace Xbox360Game1
                         sc = MathHelper.Lerp(sc, 0.25f, 0.1f); 
                     // Flip direction before the next step would leave 0..1, so olTime bounces
                     // between the two ends.
-                    if (olTime + (0.01f * olTime2) < 0.0f || olTime + (0.01f * olTime2) >= 1.0f)
+                    if (olTime + (0.025f * olTime2) < 0.0f || olTime + (0.025f * olTime2) >= 1.0f)
                         olTime2 *= -1;
 
                     olTime += (0.025f * olTime2);

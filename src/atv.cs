@@ -378,9 +378,9 @@ namespace Xbox360Game1
 
         #region Property
         /// <summary>
-        /// Throttle is applied only while racing and below maxVelocity, at half strength. accc adds
-        /// up wheel spin for the burnout animation. When not racing, the throttle is zeroed and the
-        /// handbrake set.
+        /// Throttle is applied only while racing and below maxVelocity, at half strength; above it
+        /// only a release or a brake is applied. accc adds up wheel spin for the burnout animation.
+        /// When not racing, the throttle is zeroed and the handbrake set.
         /// </summary>
         public float Accelerate
         {
@@ -394,6 +394,8 @@ namespace Xbox360Game1
                         theCar.Car.Accelerate = value * .5f;
                         theStates.accc += value * MathHelper.Pi * 0.1f;
                     }
+                    else
+                        theCar.Car.Accelerate = Math.Min(value * .5f, 0f);
                 }
                 else
                 {
@@ -621,8 +623,9 @@ namespace Xbox360Game1
                     // replaced its mesh effects with the shared bump-map effect.
                     if (ourIndex == 0) theC = ((BasicEffect)meshPart.Effect).DiffuseColor;
                     else theC = ((Atv)ourGameObjects[0]).theColors[mesh.ParentBone.Index].theColor;
-                    if (mesh.ParentBone.Name == "steering" ||
-                        mesh.ParentBone.Name == "Box003")
+                    // Buggy 0's copied colours are already darkened.
+                    if (ourIndex == 0 && (mesh.ParentBone.Name == "steering" ||
+                        mesh.ParentBone.Name == "Box003"))
                         theC *= 0.35f;
                     // Colour brightness is capped at length 0.75.
                     if (theC.Length() > 0.75f) theC = 0.75f * Vector3.Normalize(theC);
@@ -871,6 +874,9 @@ namespace Xbox360Game1
             deadT.Enabled = false;
             if (deadT != null) deadT.Dispose();
             deadT = null;
+            hopdelay.Enabled = false;
+            if (hopdelay != null) hopdelay.Dispose();
+            hopdelay = null;
             KillFire();
             
             content = null;
@@ -1007,8 +1013,7 @@ namespace Xbox360Game1
                 }
             }
 
-            // When damage reaches 10 the buggy dies. Only the player's buggy starts the 3 s reset
-            // timer.
+            // When damage reaches 10 the buggy dies, and the 3 s reset timer revives it.
             if (damage >= 10f)
             {
                 if (!deadT.Enabled)
@@ -1016,7 +1021,7 @@ namespace Xbox360Game1
                     theStates.running = false;
                     alive = false;
                     damage = 0f;
-                    if (ourIndex == 0) deadT.Enabled = true;
+                    deadT.Enabled = true;
 
                 }
             }
@@ -1429,7 +1434,8 @@ namespace Xbox360Game1
             heightMapInfo.GetHeightAndNormal(Position, out height, out heightNormal); heightNormal.Z *= -1;
             Position = new Vector3(Position.X, height + 1f, Position.Z);
             Position2 = Position;
-            if (ourGameObjects.Count != 1) maxVelocity -= (4 - 2 * profile.currentProfile.difficulty) + OurContent.numBuggy - ourGameObjects.Count + 1;
+            // The same cut as at Load, where the list count was this buggy's index plus one.
+            if (ourIndex != 0) maxVelocity -= (4 - 2 * profile.currentProfile.difficulty) + OurContent.numBuggy - ourIndex;
             Orientation3 = Orientation;
             Orientation3.Up = heightNormal;
 
@@ -1518,22 +1524,18 @@ namespace Xbox360Game1
             theCar.Body.AngularVelocity = Vector3.Zero;
         }
         /// <summary>
-        /// Only the player's buggy uses this timer. It revives and repositions the buggy.
+        /// Every buggy uses this timer. It revives and repositions the buggy.
         /// </summary>
         public void ddT(object source, Timer3.ElapsedEventArgs e)
         {
-            if (ourIndex == 0)
-            {
-                theStates.running = true;
-                alive = true;
-                damage = 0f;
-                KillFire();
-                resetCar();
-                deadT.Enabled = false;
-                warning(ourIndex, -1, "kill");
-                warning(ourIndex, -1, "Vehicle Reset.");
-
-            }
+            theStates.running = true;
+            alive = true;
+            damage = 0f;
+            KillFire();
+            resetCar();
+            deadT.Enabled = false;
+            warning(ourIndex, -1, "kill");
+            warning(ourIndex, -1, "Vehicle Reset.");
         }
 
         public void ready(object source, Timer3.ElapsedEventArgs e)
@@ -1556,10 +1558,9 @@ namespace Xbox360Game1
             for (int i = 0; i < OurContent.numBuggy; i++)
             {
                 if (i == ourIndex) continue;
-                // closestBuggy starts at 1 and is only replaced by a strictly nearer buggy. For
-                // buggy 1 the first comparison is against itself, at distance zero, so it keeps 1
-                // until another buggy is nearer than zero.
-                if (Vector3.DistanceSquared(Position, ourGameObjects[i].Position) < Vector3.DistanceSquared(Position, ourGameObjects[theObjects.closestBuggy].Position))
+                // closestBuggy starts at 1 and is only replaced by a strictly nearer buggy. Buggy 1
+                // replaces itself with the first other buggy.
+                if (theObjects.closestBuggy == ourIndex || Vector3.DistanceSquared(Position, ourGameObjects[i].Position) < Vector3.DistanceSquared(Position, ourGameObjects[theObjects.closestBuggy].Position))
                 {
                     theObjects.closestBuggy = i;
                 }
@@ -1637,7 +1638,7 @@ namespace Xbox360Game1
                         // so later passes over the line write nothing.
                         if (theStates.lapIndex <= OurContent.numLaps)
                         {
-                            OurContent.lapTime[theStates.lapIndex - 1] = tft;
+                            if (ourIndex == 0) OurContent.lapTime[theStates.lapIndex - 1] = tft;
                             if (ourIndex == 0) OurContent.placementLaps = leadPosition;
                             #region message
                             warning(ourIndex, -1, "kill");
@@ -1958,7 +1959,7 @@ namespace Xbox360Game1
                 {
                     canhop = false;
                     if (currentGamePadState.GetButton(0) == ButtonState.Pressed) Hop(true);
-                    else Hop(true);
+                    else Hop(false);
                 }
             }
             #endregion
@@ -2039,7 +2040,7 @@ namespace Xbox360Game1
 
                 hopTracker.steer = .75f * time * MathHelper.Clamp(Velocity.Length(), 2f, maxVelocity) / maxVelocity * redtt * hopTracker.straight;
                 // Yaw spin is damped to 11% per step, while pitch and roll are kept.
-                theCar.Body.AngularVelocity *= Vector3.Right + Vector3.Forward + (Vector3.Up * (.11f));
+                theCar.Body.AngularVelocity *= Vector3.Right + Vector3.Backward + (Vector3.Up * (.11f));
             }
             #endregion
             if (hopTracker.isHop) theCar.Body.ClearForces();

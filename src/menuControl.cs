@@ -781,9 +781,9 @@ namespace Xbox360Game1
         public void DrawDot()
         {
             spriteBatch.Draw(dot, new Vector2(xpos, profile.YR * 80), Color.White);
-            // XR * xdir is cast to int before multiplying. With XR = 1.5 the step is 15 * 1 = 15
-            // rather than 22.5, and an XR below 1 gives a step of 0, so the dot stops moving.
-            xpos += (15 * (int)(profile.XR * xdir));
+            // The step scales with XR and is cut to whole pixels: XR = 1.5 gives 22 and XR = 0.5
+            // gives 7.
+            xpos += (int)(15 * profile.XR * xdir);
             if (xpos >= (int)(profile.XR * 763))
             {
                 xpos = (int)(profile.XR * 763);

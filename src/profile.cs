@@ -589,7 +589,8 @@ namespace Xbox360Game1
         /// </summary>
         public static void msgCallback(System.IAsyncResult result)
         {
-            buttonSelected = Guide.EndShowMessageBox(result).Value;
+            // A box dismissed without choosing a button leaves -1.
+            buttonSelected = Guide.EndShowMessageBox(result) ?? -1;
 
             if (obj == "Delete")
             {
@@ -647,9 +648,9 @@ namespace Xbox360Game1
             {
                 try
                 {
-                    // The file list stays null if the container cannot be opened.
-                    StorageContainer storageContainer = device.EndOpenContainer(result);
-
+                    // The file list stays null if the container cannot be opened. The container
+                    // is disposed however the listing ends.
+                    using (StorageContainer storageContainer = device.EndOpenContainer(result))
                     if (storageContainer != null)
                     {
                         temps = storageContainer.GetFileNames("*.sav");
@@ -668,19 +669,19 @@ namespace Xbox360Game1
                                 temps[i] = name[0];
                             }
                         }
-
-                        if (storageContainer != null)
-                            storageContainer.Dispose();
                     }
                     notifyActive(1); //close busy menu
                 }
                 catch
-                { }
+                {
+                    notifyActive(1); //close busy menu
+                }
             }
             catch (Exception)
             { }
-            // Placed outside both try blocks so the pending count drops even when listing fails.
-            devicePending--;
+            // Placed outside both try blocks so the pending count drops even when listing fails. A
+            // failure may already have zeroed it through killRequests.
+            if (devicePending > 0) devicePending--;
         }
 
 
@@ -712,7 +713,7 @@ namespace Xbox360Game1
                 messageBox2(exc.Message);
                 notifyActive(2); //close busy menu
             }
-            devicePending--;
+            if (devicePending > 0) devicePending--;
         }
 
         /// <summary>
@@ -723,8 +724,8 @@ namespace Xbox360Game1
         {
             try
             {
-                StorageContainer storageContainer = device.EndOpenContainer(result);
-
+                // The container and the file are disposed even when the file cannot be read.
+                using (StorageContainer storageContainer = device.EndOpenContainer(result))
                 if (storageContainer != null)
                 {
                     // When the file is missing, profileLoaded stays false and saveRequest is set,
@@ -732,18 +733,14 @@ namespace Xbox360Game1
                     if (storageContainer.FileExists(currentProfile.filename + ".sav"))
                     {
                         //read profile and deserialize
-                        System.IO.Stream file = storageContainer.OpenFile(currentProfile.filename + ".sav", FileMode.Open, FileAccess.Read);
                         XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
-                        currentProfile = (playerProfile)serializer.Deserialize(file);
-                        file.Close();
-                        storageContainer.Dispose();
+                        using (System.IO.Stream file = storageContainer.OpenFile(currentProfile.filename + ".sav", FileMode.Open, FileAccess.Read))
+                            currentProfile = (playerProfile)serializer.Deserialize(file);
                         profileLoaded = true;
                         notifyActive(3); //close busy menu
                     }
                     else
                     {
-                        storageContainer.Dispose();
-
                         profileLoaded = false;
                         notifyActive(3); //close busy menu
                         saveRequest = true;
@@ -765,7 +762,7 @@ namespace Xbox360Game1
                 notifyActive(3); //close busy menu
                 notifyActive(1);
             }
-            devicePending--;
+            if (devicePending > 0) devicePending--;
         }
 
         /// <summary>
@@ -776,19 +773,19 @@ namespace Xbox360Game1
         {
             try
             {
-                // The existing file is removed first, then a new file is written in full.
-                StorageContainer storageContainer = device.EndOpenContainer(result);
+                // The existing file is removed first, then a new file is written in full. The
+                // file and the container are released even when writing fails.
+                using (StorageContainer storageContainer = device.EndOpenContainer(result))
+                {
+                    // If the save application data file exists, delete it.
+                    if (storageContainer.FileExists(currentProfile.filename + ".sav"))
+                        storageContainer.DeleteFile(currentProfile.filename + ".sav");
 
-                // If the save application data file exists, delete it.
-                if (storageContainer.FileExists(currentProfile.filename + ".sav"))
-                    storageContainer.DeleteFile(currentProfile.filename + ".sav");
-
-                //save the profile
-                System.IO.Stream file = storageContainer.OpenFile(currentProfile.filename + ".sav", FileMode.Create, FileAccess.Write);
-                XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
-                serializer.Serialize(file, currentProfile);
-                file.Close();
-                storageContainer.Dispose();
+                    //save the profile
+                    XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
+                    using (System.IO.Stream file = storageContainer.OpenFile(currentProfile.filename + ".sav", FileMode.Create, FileAccess.Write))
+                        serializer.Serialize(file, currentProfile);
+                }
 
                 profileLoaded = true;
                 notifyActive(4); //close busy menu
@@ -801,7 +798,7 @@ namespace Xbox360Game1
                 messageBox2(exc.Message);
                 notifyActive(1); //close busy menu
             }
-            devicePending--;//done 
+            if (devicePending > 0) devicePending--;//done 
         }
 
         public static void resetVariables()
@@ -846,9 +843,9 @@ namespace Xbox360Game1
 
                 XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
 
-                currentProfile = (playerProfile)serializer.Deserialize(fileStream);
-
-                fileStream.Close();
+                // The file is closed even when it does not hold a valid profile.
+                using (fileStream)
+                    currentProfile = (playerProfile)serializer.Deserialize(fileStream);
 
                 profileLoaded = true;
                 notifyActive(3); //close busy menu
@@ -873,9 +870,9 @@ namespace Xbox360Game1
 
                 XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
 
-                currentProfile = (playerProfile)serializer.Deserialize(fileStream);
-
-                fileStream.Close();
+                // The file is closed even when it does not hold a valid profile.
+                using (fileStream)
+                    currentProfile = (playerProfile)serializer.Deserialize(fileStream);
 
                 profileLoaded = true;
                 notifyActive(3); //close busy menu
@@ -904,15 +901,18 @@ namespace Xbox360Game1
 
                 XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
 
-                serializer.Serialize(fileStream, currentProfile);
-
-                fileStream.Close();
+                using (fileStream)
+                    serializer.Serialize(fileStream, currentProfile);
 
                 // Also writes the same profile to lastsave.sav.
                 Save2(Content);
             }
-            catch
-            { }
+            catch (Exception exc)
+            {
+                // The player is told that the profile was not saved.
+                warning = exc.Message;
+                msgRequest = true;
+            }
 
         }
 
@@ -930,9 +930,8 @@ namespace Xbox360Game1
 
                 XmlSerializer serializer = new XmlSerializer(typeof(playerProfile));
 
-                serializer.Serialize(fileStream, currentProfile);
-
-                fileStream.Close();
+                using (fileStream)
+                    serializer.Serialize(fileStream, currentProfile);
 
                 notifyActive(1);
 

@@ -13,8 +13,8 @@ namespace JigLibX.Physics
     public class PhysicsSystem
     {
         /// <summary>
-        /// The step is measured by the caller around Integrate, so a step never returns in less
-        /// time than the console took for one (about 10 ms).
+        /// A step never returns in less time than the console took for one (about 10 ms), so the
+        /// game's physics thread steps at the console's pace.
         /// </summary>
         const int minStepMilliseconds = 10;
         const float maxSubStep = 1f / 120f;
