@@ -119,6 +119,7 @@ namespace Xbox360Game1
             theBullet = null;
             listener = null;
             emitter = null;
+            heightMapInfo = null;
             camera = null;
             carModel = null;
             random = null;

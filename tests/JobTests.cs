@@ -5,7 +5,10 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Nuclex.Input.Devices;
@@ -62,8 +65,13 @@ namespace Xbox360Game1.Tests
             menus.menuOptions.itemList[0] = row;
             game.Press(Keys.Enter);
             Assert.True(game.Until(() => !menus.menusRunning, 60), "the mission did not load");
-            game.Press(Keys.K);
-            Assert.True(game.Until(() => Player.theStates.running), "the race did not start");
+            // The press that closed a finished race's results still counts as held in the next
+            // race, so the mission panel may take a second press.
+            Assert.True(game.Until(() =>
+            {
+                if (!game.Get<Data>("missionData").hasMissionBegun) game.Press(Keys.K);
+                return Player.theStates.running;
+            }), "the race did not start");
         }
 
         /// <summary>Stops the physics and timer workers from stepping, as a game out of focus does.</summary>
@@ -103,6 +111,18 @@ namespace Xbox360Game1.Tests
             File.WriteAllText(ProfileFile, File.ReadAllText(ProfileFile).Replace("<numVictory>0</numVictory>", "<numVictory>7</numVictory>"));
             profile.loadRequest = true;
             Assert.True(game.Until(() => profile.currentProfile.numVictory == 7 && game.Settled));
+
+            profile.msgCallback(AsyncOperation.Completed(null, null, null));
+            Assert.Equal(-1, profile.buttonSelected);
+
+            List<int> closed = new List<int>();
+            profile.Activation close = id => closed.Add(id);
+            profile.notifyActive += close;
+            profile.devicePending = 1;
+            profile.containerFilesCallBack(AsyncOperation.Start(() => { throw new IOException("no container"); }, null, null));
+            profile.notifyActive -= close;
+            Assert.Equal(new[] { 1 }, closed);
+            Assert.Equal(0, profile.devicePending);
         }
 
         [Fact]
@@ -188,6 +208,37 @@ namespace Xbox360Game1.Tests
             game.Hold(Keys.D, 2);
             Assert.True(Player.Steer < 0);
             Assert.InRange(Player.leadPosition, 1, 4);
+            Assert.Contains(game.Game.Components, c => c is GamerServicesComponent);
+            Assert.Contains(game.Game.Components, c => c is ThreadManager);
+
+            Data panel = game.Get<Data>("missionData");
+            SoundBank sounds = OurContent.soundBank2;
+            OurContent.soundBank2 = null;
+            try { panel.Warn("Engine upgrade found", panel.gold); }
+            finally { OurContent.soundBank2 = sounds; }
+            Assert.Same(panel.gold, panel.warning);
+            panel.Save();
+            Assert.Contains("<upgrades>1</upgrades>", File.ReadAllText(Path.Combine("Content", "DataTest", "record.xml")));
+        }
+
+        /// <summary>The terrain's patches hold only their own block, and its wrapped corners have no pits.</summary>
+        [Fact]
+        public void J06_TerrainWrapsWithoutPitsOrStretchedPatches()
+        {
+            TerrainMap terrain = game.Get<TerrainMap>("ourTerrain");
+            foreach (object patch in (Array)typeof(TerrainMap).GetField("quad", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(terrain))
+            {
+                VertexMultitextured[] vertices = (VertexMultitextured[])patch.GetType().GetField("tVertices").GetValue(patch);
+                Assert.InRange(vertices.Max(v => v.Position.X) - vertices.Min(v => v.Position.X), 0, 80);
+            }
+
+            float[,] heights = game.Get<HeightMapInfo>("heightMapInfo").heights;
+            int last = heights.GetLength(0) - 1;
+            float corners = float.MaxValue;
+            for (int x = 0; x <= 20; x++)
+                for (int y = 0; y <= 20; y++)
+                    corners = Math.Min(corners, Math.Min(Math.Min(heights[x, y], heights[last - x, y]), Math.Min(heights[x, last - y], heights[last - x, last - y])));
+            Assert.True(corners > 0.5f * heights.Cast<float>().Average(), "a corner of the map sinks into a pit");
         }
 
         [Fact]
@@ -237,6 +288,29 @@ namespace Xbox360Game1.Tests
         }
 
         [Fact]
+        public void J07_SceneryKeepsSharedArtAndRestsOffTheMap()
+        {
+            HoldWorld();
+            HeightMapInfo ground = game.Get<HeightMapInfo>("heightMapInfo");
+            Sign1 spare = new Sign1(null, ref ground, 5, new List<GameObject>(), game.Game, Vector3.One, Vector3.Zero, Vector3.Zero, Vector3.Down, Vector3.One);
+            Innovation.Physics physics = game.Get<Innovation.Physics>("ourPhysics");
+            physics.PhysicsSystem.RemoveBody(spare.theBullet.PhysicsObject.Body);
+            physics.PhysicsSystem.CollisionSystem.RemoveCollisionSkin(spare.theBullet.PhysicsObject.CollisionSkin);
+            spare.Unload();
+            Assert.False(game.Game.Content.Load<Texture2D>(@"Models\signStraight").IsDisposed);
+
+            Sign1 sign = Scenery.OfType<Sign1>().First();
+            Vector3 place = sign.Position;
+            sign.Position = new Vector3(-20, place.Y, -20);
+            sign.Velocity = Vector3.Zero;
+            sign.Update(new GameTime());
+            Vector3 velocity = sign.Velocity;
+            sign.Position = place;
+            sign.Velocity = Vector3.Zero;
+            Assert.Equal(Vector3.Zero, velocity);
+        }
+
+        [Fact]
         public void J07_UpsideDownBuggyGetsRollOverPenalty()
         {
             HoldWorld();
@@ -256,6 +330,14 @@ namespace Xbox360Game1.Tests
             car.resetCar();
             car.doPhysics2(0.0133f);
             Assert.True(car.alive);
+
+            Atv rival = game.Get<List<Atv>>("CarObjects")[1];
+            rival.damage = 10;
+            rival.Update(new GameTime(TimeSpan.FromSeconds(30), TimeSpan.FromMilliseconds(16)));
+            Assert.False(rival.alive);
+            Assert.True(((Timer3)typeof(Atv).GetField("deadT", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rival)).Enabled);
+            rival.ddT(null, null);
+            Assert.True(rival.alive);
         }
 
         [Fact]
@@ -326,9 +408,17 @@ namespace Xbox360Game1.Tests
         public void J10_FinishedRaceShowsResultsThenNextMissionIsSelectedAndSaved()
         {
             StartFirstMission();
-            typeof(Game1).GetMethod("lapEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game.Game, new object[] { 1, OurContent.numLaps, "" });
+            HoldWorld();
+            Atv rival = game.Get<List<Atv>>("CarObjects")[1];
+            rival.theStates.lapIndex = OurContent.numLaps;
+            rival.theObjects.positionIndex = OurContent.OldTerrain.floor.Length - 1;
+            rival.theObjects.location = rival.Position;
+            rival.hopTracker.laptime1 = rival.hopTracker.totalTime - 30000;
+            rival.UpdateStates(null, null);
+            game.SetActive(true);
             Data results = game.Get<Data>("missionData");
             Assert.True(results.endGame && !results.isMissionRunning);
+            Assert.Equal(0, OurContent.lapTime[OurContent.numLaps - 1]);
             List<Data.missionList> panel = (List<Data.missionList>)typeof(Data).GetField("theList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(results);
             Assert.Contains(panel, line => line.text1.StartsWith("Total score: "));
             game.Press(Keys.K);
@@ -336,14 +426,72 @@ namespace Xbox360Game1.Tests
             Assert.Equal(1, menus.menuOptions.itemList[0].itemSelectionIndex);
             Assert.Equal(2, profile.currentProfile.mission[0]);
             Assert.True(game.Until(() => game.Settled && File.ReadAllText(ProfileFile).Contains("<int>2</int>")));
+
+            // Winning the last mission again, after the campaign was finished, changes no progress.
+            MenuWindow.MenuItem row = menus.menuOptions.itemList[0];
+            row.itemSelectionIndex = 1;
+            menus.menuOptions.itemList[0] = row;
+            profile.currentProfile.mission[0] = 3;
+            profile.currentProfile.campaign = 1;
+            results.success = true;
+            typeof(Game1).GetMethod("missionOver", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game.Game, null);
+            Assert.Equal(3, profile.currentProfile.mission[0]);
+            Assert.Equal(1, profile.currentProfile.campaign);
+            profile.currentProfile.mission[0] = 2;
+            profile.currentProfile.campaign = 0;
+            menus.menuOptions.selectedItem = 0;
+
             game.Press(Keys.Escape);
             game.Choose(Keys.Escape, menus.menuMain);
+        }
+
+        /// <summary>Level data without a sky or a tile size, with its track by the map's edge, still loads.</summary>
+        [Fact]
+        public void J10_LevelWithoutSkyOrTileSizeAndTrackByTheEdgeLoads()
+        {
+            List<menuControl.missionLevel> levels = menus.ourLevels[0];
+            menuControl.missionLevel kept = levels[0], level = kept;
+            level.skybox = null;
+            level.tileSizeMod = 2;
+            level.floor = (menuControl.LevelData[])kept.floor.Clone();
+            level.floor[21].theData.Z = 4;
+            levels[0] = level;
+            try { StartFirstMission(); }
+            finally { levels[0] = kept; }
+
+            TerrainMap terrain = game.Get<TerrainMap>("ourTerrain");
+            Assert.Equal(@"Skybox\SkyCubeMap", terrain.skyboxTexture.Name);
+            VertexMultitextured[] vertices = (VertexMultitextured[])typeof(TerrainMap).GetField("terrainVertices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(terrain);
+            Assert.DoesNotContain(vertices, v => float.IsNaN(v.TexWeights.X + v.TexWeights.Y + v.TexWeights.Z + v.TexWeights.W));
+
+            game.Press(Keys.P);
+            Assert.True(game.Until(() => menus.activeMenu == menus.pauseMenu && menus.pauseMenu.runningState == WindowState.Active));
+            Open(0, menus.confirmMenu);
+            Open(0, menus.menuOptions);
+            game.Choose(Keys.Escape, menus.menuMain);
+        }
+
+        /// <summary>Each physics step is as long as the real time since the one before.</summary>
+        [Fact]
+        public void J10_PhysicsStepIsTheRealTimeSinceTheLastStep()
+        {
+            Assert.True(menus.menusRunning);
+            bool running = OurContent.running;
+            OurContent.running = true;
+            typeof(Game1).GetMethod("Update2", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game.Game, new object[] { new GameTime(TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(20)) });
+            OurContent.running = running;
+            Assert.Equal(0.02f, game.Get<float>("oldTime"), 4);
         }
 
         [Fact]
         public void J11_MusicPlaysMovesOnAndStops()
         {
             Assert.True(game.Until(() => MediaPlayer.State == MediaState.Playing && OurContent.audioSum != 0));
+            VisualizationData playing = OurContent.vd;
+            OurContent.vd = null;
+            new GameComponent1(game.Game, null, null, new ContentManager(game.Game.Services, "Missing")).Update(new GameTime());
+            Assert.NotNull(OurContent.vd);
+            OurContent.vd = playing;
             MediaPlayer.Stop();
             Assert.True(game.Until(() => MediaPlayer.State == MediaState.Playing), "the next song did not start");
 

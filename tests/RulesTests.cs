@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -44,6 +45,33 @@ namespace Xbox360Game1.Tests
             Thread.Sleep(100);
             Assert.Equal(stopped, runs);
             threads.KillThread(5);
+        }
+    }
+
+    public class Timer2Tests
+    {
+        /// <summary>Requests through the *2 methods are served by the timer thread, with or without timers.</summary>
+        [Fact]
+        public void RequestsFromAnotherThreadAreServedOnTheTimerThread()
+        {
+            ThreadManager threads = new ThreadManager(null);
+            int index = threads.AddThread2(Timer2.actionTimer, 1, 3);
+            Task requests = Task.Run(() =>
+            {
+                Timer2.TimerKill2();
+                Timer3 timer = Timer2.TimerGet2(10);
+                timer.Enabled = true;
+                Timer2.TimerPause2();
+                Assert.False(timer.Enabled);
+                Timer2.TimerResume2();
+                Assert.True(timer.Enabled);
+                Timer2.TimerKill2();
+            });
+            bool served = requests.Wait(5000);
+            if (served)
+                threads.KillThread(index);
+            Assert.True(served, "a request was never served");
+            requests.Wait();
         }
     }
 
