@@ -68,8 +68,6 @@ namespace Xbox360Game1
 
         private bool lastSign = false;
         private Physics ourPhysics;
-        private DateTime startTime;
-        private DateTime stopTime;
         private Vector3 cpv = Vector3.Zero;
         private float oldTime = 0.016f, strsize=0;
         private string strtext="";
@@ -1369,10 +1367,7 @@ namespace Xbox360Game1
 
                                 for (int m = 0; m < 1;m++)
                                 {
-                                    startTime = DateTime.Now;
-                                    
-                                        ourPhysics.PhysicsSystem.Integrate(oldTime);
-                                    stopTime = DateTime.Now;
+                                    ourPhysics.PhysicsSystem.Integrate(oldTime);
                                     // The next step is as long as the real time since the previous
                                     // call of this worker, e.g. 0.012 s after 12 ms.
                                     oldTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
